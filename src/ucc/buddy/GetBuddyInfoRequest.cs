@@ -1,0 +1,67 @@
+using System;
+using System.Linq;
+using System.Text;
+
+using log4net;
+
+using com.siemens.symphonia.ucma;
+
+namespace com.siemens.symphonia.ucc.buddy
+{
+    /// <summary>
+    /// A request to load the information of a buddy of a user.
+    /// </summary>
+    public class GetBuddyInfoRequest : UccRequest
+    {
+        #region instance attributes
+
+        /// <summary>
+        /// Id of the buddy whose information is requested.
+        /// </summary>
+        private String buddyId;
+        #endregion
+
+
+        public GetBuddyInfoRequest() : base()
+        { }
+
+        public virtual String BuddyId
+        {
+            get { return this.buddyId; }
+            set { this.buddyId = value; }
+        }
+        #region instance methods
+
+        /// <summary>
+        /// userId is the requesting user, buddyId the buddy being looked up.
+        /// </summary>
+        public GetBuddyInfoRequest(String userId, String buddyId) :base(userId)
+        {
+            this.buddyId = buddyId;
+        }
+
+
+
+        public override String ToString()
+        {
+            StringBuilder ret = new StringBuilder();
+
+            ret.Append(base.ToString()).Append(", buddyId=").Append(buddyId);
+
+            return ret.ToString();
+        }
+
+        #endregion
+
+
+
+        #region UccRequest members
+
+        ///<see cref="UccRequest"/>
+        public override void execute(PendingRequest request)
+        {
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+using com.siemens.symphonia.ucma;
+
+namespace com.siemens.symphonia.ucc.presence
+{
+
+    /// <summary>
+    /// A request to subscribe to the presence information of other users.
+    /// </summary>
+    public class SubscribeRequest : UccRequest
+    {
+        #region instance attributes
+
+        /// <summary>
+        /// User ids whose presence is requested.
+        /// </summary>
+        private List<String> presentities;
+        #endregion
+
+
+
+        public SubscribeRequest() : base()
+        { }
+
+        public List<String> Presentities
+        {
+            get { return presentities; }
+            set { presentities = value; }
+        }
+
+        public SubscribeRequest(String userId, List<String> presentities) : base(userId)
+        {
+            this.presentities = presentities;
+        }
+
+
+
+        #region instance methods
+
+        /// <summary>
+        /// List.ToString prints only the type name, not the entries, and throws when presentities
+        /// is null.
+        /// </summary>
+        public override String ToString()
+        {
+            StringBuilder ret = new StringBuilder();
+
+            ret.Append(base.ToString()).Append(", presentities=").Append(presentities.ToString());
+
+            return ret.ToString();
+        }
+
+        #endregion
+
+
+
+        #region UccRequest members
+
+        ///<see cref="UccRequest"/>
+        public override void execute(PendingRequest request)
+        {
+        }
+
+        #endregion
+    }
+}
