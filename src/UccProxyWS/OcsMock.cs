@@ -78,7 +78,7 @@ namespace UccProxyWS
       internal void OnEventTimer(Object stateInfo)
       //----------------------------------------------------------------------
       {
-         if (cnt >= allEvents.Capacity) {
+         if (cnt >= allEvents.Count) {
             cnt = 0;
          }
 

@@ -12,11 +12,6 @@ using com.siemens.symphonia.ucma.im;
 namespace UccProxyWS
 {
    //-------------------------------------------------------------------------
-   public delegate void FireEventCallback(UccEvent uccEvent);
-   //-------------------------------------------------------------------------
-
-
-   //-------------------------------------------------------------------------
    internal class UccSession
    //-------------------------------------------------------------------------
    {
@@ -60,6 +55,8 @@ namespace UccProxyWS
          }
 
          ocsObject.Open(parameters, new FireEventCallback(this.FireEvent), this.sessionId);
+         if (sessionRefreshPeriod <= 0)
+            sessionRefreshPeriod = SESSION_REFRESH_PERIOD;
          if (sessionRefreshPeriod > 0) {
             this.sessionRefreshPeriod = sessionRefreshPeriod;
             if (sessionRefreshPeriod < SESSION_REFRESH_PERIOD)

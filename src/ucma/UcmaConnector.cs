@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using com.siemens.symphonia.ucc.service;
 using com.siemens.symphonia.ucc;
 using com.siemens.symphonia.ucc.connector;
 using UccProxyWS;

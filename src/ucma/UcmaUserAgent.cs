@@ -59,6 +59,15 @@ namespace com.siemens.symphonia.ucma
         }
 
         //------------------------------------------------------------------------------
+        public com.siemens.symphonia.ucma.presence.UcmaPresenceEventHandler PresenceEventHandler
+        {
+            get
+            {
+                return m_presenceEventHandler;
+            }
+        }
+
+        //------------------------------------------------------------------------------
         public com.siemens.symphonia.ucma.im.UcmaInstantMessagingEventHandler InstantMessageEventHandler
         {
             get

@@ -5,6 +5,7 @@ using System.Text;
 using log4net;
 
 using com.siemens.symphonia.ucma;
+using com.siemens.symphonia.ucma.contacts;
 
 namespace com.siemens.symphonia.ucc.buddy
 {
@@ -57,10 +58,24 @@ namespace com.siemens.symphonia.ucc.buddy
 
         #region UccRequest members
 
-        ///<see cref="UccRequest"/>
+        /// <summary>
+        /// Any exception from GetBuddyInfo becomes a failed response.
+        /// </summary>
         public override void execute(PendingRequest request)
         {
+            UcmaContactEventHandler eventAdapter = request.UserAgent.ContactEventHandler;
+            try
+            {
+                eventAdapter.GetBuddyInfo(request, buddyId);
+            }
+            catch (Exception ex)
+            {
+                m_logger.Error("execute: Exception in GetBuddyInfo");
+                eventAdapter.SendFailedResponse(request, ex);
+            }
         }
+
+        private readonly static ILog m_logger = LogManager.GetLogger(typeof(GetBuddyInfoRequest).FullName);
 
         #endregion
     }

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Xml.Serialization;
-using com.siemens.symphonia.buddy;
 using com.siemens.symphonia.ucma;
-using com.siemens.symphonia.im;
 using log4net;
 using com.siemens.symphonia.ucc.dto;
 

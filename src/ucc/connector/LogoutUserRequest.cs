@@ -4,7 +4,6 @@ using log4net;
 
 using com.siemens.symphonia.ucc;
 using com.siemens.symphonia.ucma;
-using com.siemens.symphonia.ucc.eventsockets;
 
 namespace com.siemens.symphonia.ucc.connector
 {

@@ -1,6 +1,5 @@
 using System.Text;
 using com.siemens.symphonia.ucc.enums;
-using UccProxyWS.src.main.proxyws.model;
 
 namespace com.siemens.symphonia.ucc.im {
     /// <summary>

@@ -5,7 +5,6 @@ using com.siemens.symphonia.ucma.im;
 using com.siemens.symphonia.ucma;
 using log4net;
 using UccProxyWS;
-using UccProxyWS.src.main.proxyws.model;
 
 namespace com.siemens.symphonia.ucc.im {
     /// <summary>

@@ -1,10 +1,8 @@
 using System;
 using System.Text;
 using System.Xml.Serialization;
-using com.siemens.symphonia.buddy;
 using com.siemens.symphonia.ucma;
 using com.siemens.symphonia.ucma.im;
-using com.siemens.symphonia.im;
 using log4net;
 using com.siemens.symphonia.ucma.presence;
 using com.siemens.symphonia.ucc.enums;

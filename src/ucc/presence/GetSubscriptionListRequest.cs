@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
@@ -32,9 +33,14 @@ namespace com.siemens.symphonia.ucc.presence {
 		}
 		#endregion
 
-        /// <see cref="UccRequest"/>
+        /// <summary>
+        /// Answers at once with the presentities the user's presence handler watches.
+        /// </summary>
         public override void execute(PendingRequest request)
         {
+            List<String> presentities = request.UserAgent.PresenceEventHandler.SubscribedPresentities;
+            request.Response = new GetSubscriptionListResponse(request.Request.RequestId, request.UserAgent.UserId, presentities);
+            request.RequestFinishedCallback(request, null);
         }
     }
 

@@ -307,6 +307,29 @@ namespace com.siemens.symphonia.ucc.presence
         }
 
         /// <summary>
+        /// Creates a UserStatusEvent for userId with the status and note of each watched presentity.
+        /// </summary>
+        internal static UserStatusEvent CreateUserStatusEvent(string userId, IEnumerable<RemotePresentityNotification> notifications)
+        {
+            List<UserPresenceStatus> statusList = new List<UserPresenceStatus>();
+            foreach (RemotePresentityNotification notification in notifications)
+            {
+                UserPresenceStatus status = new UserPresenceStatus();
+                status.UserId = notification.PresentityUri;
+                if (notification.AggregatedPresenceState != null)
+                {
+                    status.Status = OcsStatusToUccStatus(notification.AggregatedPresenceState.AvailabilityValue);
+                }
+                if (notification.PersonalNote != null)
+                {
+                    status.Note = notification.PersonalNote.Message;
+                }
+                statusList.Add(status);
+            }
+            return new UserStatusEvent(userId, statusList);
+        }
+
+        /// <summary>
         /// Creates an UccMessage out of a list of the presence subscriptions to sent it back for notify from Subscriber queue. 
         /// List of permitted does not need to be reported back for accepted,
         /// since a new subscription put into the member list is considered accepted by initial state.

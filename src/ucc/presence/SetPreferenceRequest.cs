@@ -48,11 +48,16 @@ namespace com.siemens.symphonia.ucc.presence
         }
 
         /// <summary>
-        /// Does nothing here: no response is set and no finished callback is invoked for this
-        /// request.
+        /// Keeps the preference and the reciprocate flag on the user's presence handler and answers
+        /// at once.
         /// </summary>
         public override void execute(PendingRequest request)
         {
+            UcmaPresenceEventHandler presenceEventHandler = request.UserAgent.PresenceEventHandler;
+            presenceEventHandler.Preference = preference;
+            presenceEventHandler.Reciprocate = reciprocate;
+            request.Response = new com.siemens.symphonia.ucc.connector.SuccessResponse(request.Request.RequestId, request.UserAgent.UserId);
+            request.RequestFinishedCallback(request, null);
         }
     }
 }

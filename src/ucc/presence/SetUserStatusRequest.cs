@@ -28,7 +28,7 @@ namespace com.siemens.symphonia.ucc.presence {
         /// <summary>
         /// The note body is inserted into XML and must be escaped first.
         /// </summary>
-        private const String NOTE_XML = "<note xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://schemas.microsoft.com/2006/09/sip/note\"><body type=\"personal\" uri=\"\">{0}</body></note>";
+        internal const String NOTE_XML = "<note xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://schemas.microsoft.com/2006/09/sip/note\"><body type=\"personal\" uri=\"\">{0}</body></note>";
 
         // XML containing the phone state
         private const String PHONE_STATE_XML_FORMAT = "<state xmlns=\"http://schemas.microsoft.com/2006/09/sip/state\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" manual=\"false\" xsi:type=\"phoneState\"><availability>{0}</availability><activity xmlns=\"http://schemas.microsoft.com/2006/09/sip/state\" token=\"on-the-phone\" minAvailability=\"6500\" maxAvailability=\"8999\"></activity></state>";

@@ -60,9 +60,23 @@ namespace com.siemens.symphonia.ucc.presence
 
         #region UccRequest members
 
-        ///<see cref="UccRequest"/>
+        /// <summary>
+        /// Starts watching the presentities through the user's presence handler and answers at
+        /// once; their presence follows as UserStatusEvents.
+        /// </summary>
         public override void execute(PendingRequest request)
         {
+            try
+            {
+                request.UserAgent.PresenceEventHandler.SubscribePresentities(request.UserAgent.UserEndpoint, presentities);
+            }
+            catch (Exception ex)
+            {
+                PresenceUtils.sendFailedResponse(request, PresenceUtils.ERROR_MSG_OCS_EXCEPTION, ex);
+                return;
+            }
+            request.Response = new com.siemens.symphonia.ucc.connector.SuccessResponse(request.Request.RequestId, request.UserAgent.UserId);
+            request.RequestFinishedCallback(request, null);
         }
 
         #endregion

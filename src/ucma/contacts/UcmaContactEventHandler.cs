@@ -34,14 +34,13 @@ namespace com.siemens.symphonia.ucma.contacts
         private UserEndpoint m_userEndpoint;
         /// <summary>
         /// Filled only by ContactGroupServices_NotificationReceived_Buddy with contacts whose
-        /// operation is Add; it is never cleared here, so a second subscription on the same
-        /// instance appends to the earlier URIs.
+        /// operation is Add; GetBuddyList clears it before each subscription.
         /// </summary>
         private List<String> m_contactUris = new List<String>(0);
         private string m_UserId;
         /// <summary>
-        /// Set by the notification handler and polled by ContactGroupSubscriptionBuddyCompleted; it
-        /// is never reset, so it stays true after the first notification.
+        /// Set by the notification handler and polled by ContactGroupSubscriptionBuddyCompleted;
+        /// GetBuddyList resets it before each subscription.
         /// </summary>
         private Boolean m_contactsFilled;
         /// <summary>
@@ -113,8 +112,8 @@ namespace com.siemens.symphonia.ucma.contacts
 
 
         /// <summary>
-        /// Always answers with a not-supported failure; none of the subscription and contact-card
-        /// path below is started from here.
+        /// Subscribes to the user's contact groups; the contacts of the notification get their
+        /// cards queried, and the buddies built from them answer the request.
         /// </summary>
         public void GetBuddyList(PendingRequest request)
         {
@@ -123,8 +122,97 @@ namespace com.siemens.symphonia.ucma.contacts
             {
                 m_logger.Debug("execute: %%% GetBuddyListRequest %%% received for " + userId);
             }
-            String text = "GetBuddyList is a non-supported functionlity";
-            PresenceUtils.sendFailedResponse(request, text, new NotSupportedException(text));
+            m_userEndpoint = request.UserAgent.UserEndpoint;
+            m_contactUris.Clear();
+            m_contactsFilled = false;
+            m_contactCardsFilled = false;
+            ContactGroupServices cgs = m_userEndpoint.ContactGroupServices;
+            cgs.NotificationReceived += new EventHandler<ContactGroupNotificationEventArgs>(ContactGroupServices_NotificationReceived_Buddy);
+            cgs.SubscriptionStateChanged += new EventHandler<SubscriptionStateChangedEventArgs>(ContactGroupServices_SubscriptionStateChanged_Buddy);
+            isSubscription = true;
+            cgs.BeginSubscribe(ContactGroupSubscriptionBuddyCompleted, request);
+        }
+
+        /// <summary>
+        /// Queries the buddy's contact card; the buddy that the buddy list's card parsing builds
+        /// from it answers the request.
+        /// </summary>
+        public void GetBuddyInfo(PendingRequest request, String buddyId)
+        {
+            m_userEndpoint = request.UserAgent.UserEndpoint;
+            m_buddies = null;
+            m_userEndpoint.PresenceServices.BeginPresenceQuery(new List<String> { buddyId }, new string[] { "contactCard" }, RemotePresence_PresenceNotificationReceived,
+                                                                new AsyncCallback(BuddyInfoQueryCompleted), request);
+        }
+
+        private void BuddyInfoQueryCompleted(IAsyncResult result)
+        {
+            PendingRequest request = result.AsyncState as PendingRequest;
+            try
+            {
+                request.UserAgent.UserEndpoint.PresenceServices.EndPresenceQuery(result);
+                Buddy buddy = (m_buddies != null && m_buddies.Count > 0) ? m_buddies[0] : null;
+                request.Response = new GetBuddyInfoResponse(request.Request.RequestId, request.UserAgent.UserId, buddy);
+                request.RequestFinishedCallback(request, null);
+            }
+            catch (Exception e)
+            {
+                m_logger.Error("Exception in EndPresenceQuery for: " + m_logId + e);
+                SendFailedResponse(request, e);
+            }
+        }
+
+        /// <summary>
+        /// Adds the buddies to the user's contact list, or deletes them from it, one after the
+        /// other; a success answers once all are done, the first failure answers at once.
+        /// </summary>
+        internal void UpdateBuddies(PendingRequest request, List<Buddy> buddies, bool remove)
+        {
+            List<String> buddyIds = new List<String>();
+            foreach (Buddy buddy in buddies)
+            {
+                buddyIds.Add(buddy.BuddyId);
+            }
+            UpdateNextBuddy(request, buddyIds, remove);
+        }
+
+        private void UpdateNextBuddy(PendingRequest request, List<String> buddyIds, bool remove)
+        {
+            if (buddyIds.Count == 0)
+            {
+                request.Response = new SuccessResponse(request.Request.RequestId, request.UserAgent.UserId);
+                request.RequestFinishedCallback(request, null);
+                return;
+            }
+            String buddyId = buddyIds[0];
+            buddyIds.RemoveAt(0);
+            object[] state = new object[] { request, buddyIds, remove };
+            ContactGroupServices cgs = request.UserAgent.UserEndpoint.ContactGroupServices;
+            if (remove)
+                cgs.BeginDeleteContact(buddyId, UpdateBuddyCompleted, state);
+            else
+                cgs.BeginAddContact(buddyId, UpdateBuddyCompleted, state);
+        }
+
+        private void UpdateBuddyCompleted(IAsyncResult result)
+        {
+            object[] state = result.AsyncState as object[];
+            PendingRequest request = (PendingRequest)state[0];
+            bool remove = (bool)state[2];
+            try
+            {
+                ContactGroupServices cgs = request.UserAgent.UserEndpoint.ContactGroupServices;
+                if (remove)
+                    cgs.EndDeleteContact(result);
+                else
+                    cgs.EndAddContact(result);
+                UpdateNextBuddy(request, (List<String>)state[1], remove);
+            }
+            catch (Exception e)
+            {
+                m_logger.Error("UpdateBuddyCompleted: contact list change failed for: " + m_logId + e);
+                SendFailedResponse(request, e);
+            }
         }
 
         private void ContactGroupServices_SubscriptionStateChanged_Buddy(object sender, SubscriptionStateChangedEventArgs e)
@@ -183,6 +271,7 @@ namespace com.siemens.symphonia.ucma.contacts
                 // Detached before the card query so later notifications no longer add to
                 // m_contactUris.
                 cgs.NotificationReceived -= new EventHandler<ContactGroupNotificationEventArgs>(ContactGroupServices_NotificationReceived_Buddy);
+                cgs.SubscriptionStateChanged -= new EventHandler<SubscriptionStateChangedEventArgs>(ContactGroupServices_SubscriptionStateChanged_Buddy);
                 GetContactCards(request);
             }
             catch (Exception e)

@@ -7,9 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using com.siemens.symphonia.ucc.connector;
 using com.siemens.symphonia.ucc.enums;
 using com.siemens.symphonia.ucc.im;
-using Microsoft.Rtc.Collaboration.Mime;
 using Microsoft.Rtc.Collaboration;
-using Microsoft.Rtc.Internal.Utilities;
 
 namespace com.siemens.symphonia.ucma.im
 {
@@ -48,6 +46,8 @@ namespace com.siemens.symphonia.ucma.im
             {
                 m_logger.Debug(m_logId+", registerEvents entered: " + m_UserId);
             }
+            userEndpoint.RegisterForIncomingCall<InstantMessagingCall>(this.InstantMessagingCallReceived);
+            userEndpoint.ConferenceInvitationReceived += this.ConferenceInvitationReceived;
         }
 
         /// <summary>
@@ -417,6 +417,7 @@ namespace com.siemens.symphonia.ucma.im
                     transfer.ChatPartners = chatPartners;
                     transfer.SendSuccess = sendSuccess;
                     transfer.Msg = msg;
+                    flow.BeginSendInstantMessage(msg, this.SendMessageCompleted, transfer);
                 }
             }
             else
@@ -446,6 +447,7 @@ namespace com.siemens.symphonia.ucma.im
             InstantMessagingFlow flow = imCall.Flow;
             try
             {
+                flow.EndSendInstantMessage(result);
                 if (m_logger.IsDebugEnabled)
                 {
                     m_logger.Debug("SendMessageCompleted for user: " + m_UserId + " Call id=" + flow.SignalingContext.DialogContext.CallID);

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using com.siemens.symphonia.ucma.patch;
-using com.siemens.symphonia.ucc.model;
 using com.siemens.symphonia.ucc.presence;
 using Microsoft.Rtc.Collaboration;
 using Microsoft.Rtc.Collaboration.Presence;
@@ -28,6 +26,11 @@ namespace com.siemens.symphonia.ucma.presence {
 		/// is compared against nothing. Only replaced after an event is actually created.
 		/// </summary>
 		private List<string> oldMembersBlocked = new List<string>(0); 
+
+        /// <summary>
+        /// Watches the presentities of SubscribeRequests; created by the first one.
+        /// </summary>
+        private RemotePresenceView m_remotePresenceView;
 
         public UcmaPresenceEventHandler(UccProxyWS.FireEventCallback eventCallback, string userId) {
             this.m_eventCallback = eventCallback;
@@ -154,6 +157,45 @@ namespace com.siemens.symphonia.ucma.presence {
                         if (m_logger.IsDebugEnabled) m_logger.Debug("LocalOwnerPresence_ContainerNotificationReceived: no PrivacyListChangedEvent created");
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Presence acceptance preference and reciprocate flag kept from the last SetPreferenceRequest.
+        /// </summary>
+        public com.siemens.symphonia.ucc.enums.Permission Preference { get; set; }
+        public bool Reciprocate { get; set; }
+
+        /// <summary>
+        /// Starts watching the given presentities; their presence comes as a UserStatusEvent at once
+        /// and again on each change.
+        /// </summary>
+        public void SubscribePresentities(UserEndpoint userEndpoint, List<string> presentities) {
+            if (m_logger.IsDebugEnabled) m_logger.Debug("SubscribePresentities entered: " + m_logId);
+            if (m_remotePresenceView == null) {
+                m_remotePresenceView = new RemotePresenceView(userEndpoint);
+                m_remotePresenceView.PresenceNotificationReceived += new EventHandler<RemotePresentitiesNotificationEventArgs>(this.RemotePresenceView_PresenceNotificationReceived);
+            }
+            List<RemotePresentitySubscriptionTarget> targets = new List<RemotePresentitySubscriptionTarget>();
+            foreach (string presentity in presentities) {
+                targets.Add(new RemotePresentitySubscriptionTarget(presentity));
+            }
+            m_remotePresenceView.StartSubscribingToPresentities(targets);
+        }
+
+        /// <summary>
+        /// The presentities this user watches.
+        /// </summary>
+        public List<string> SubscribedPresentities {
+            get { return m_remotePresenceView == null ? new List<string>(0) : new List<string>(m_remotePresenceView.GetPresentities()); }
+        }
+
+        void RemotePresenceView_PresenceNotificationReceived(object sender, RemotePresentitiesNotificationEventArgs e) {
+            try {
+                m_logger.Info("RemotePresenceView_PresenceNotificationReceived: *** new event received for " + this.m_userId + " ***");
+                m_eventCallback.Invoke(PresenceUtils.CreateUserStatusEvent(m_userId, e.Notifications));
+            } catch(Exception e1) {
+                m_logger.Error("RemotePresenceView_PresenceNotificationReceived: failed: " + m_logId, e1);
             }
         }
 
