@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
@@ -65,12 +64,15 @@ namespace UccProxyWS.Tests
             return client;
         }
 
-        /// <summary>The appSetting that UccSession reads; Mono hands it out read-only.</summary>
+        /// <summary>
+        /// The appSetting that UccSession reads. Mono hands out read-only copies of it, made anew from
+        /// the configuration it has loaded, so the setting is changed there.
+        /// </summary>
         private static void SetExecutionMode(string mode)
         {
-            NameValueCollection appSettings = ConfigurationSettings.AppSettings;
-            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(appSettings, false);
-            appSettings["executionMode"] = mode;
+            object configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Configuration configuration = (Configuration)configSystem.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(configSystem);
+            configuration.AppSettings.Settings["executionMode"].Value = mode;
         }
 
         private static bool certificateInstalled;
@@ -91,7 +93,7 @@ namespace UccProxyWS.Tests
         internal string Execute(UccRequest request)
         {
             UccResponse response = proxy.Exceute(SessionId, request);
-            Assert.IsType<RequestResponse>(response);
+            Assert.True(response is RequestResponse, response.ToString());
             return response.RequestId;
         }
 
