@@ -423,17 +423,28 @@ namespace Microsoft.Rtc.Collaboration
             return establishing;
         }
 
-        /// <summary>Establishes the call into the conference that the conversation joined.</summary>
+        /// <summary>
+        /// Establishes the call into the conference that the conversation joined; its flow becomes
+        /// active once the call is established.
+        /// </summary>
         public IAsyncResult BeginEstablish(AsyncCallback callback, object state)
         {
-            return AsyncOperation.Run(() =>
+            AsyncOperation operation = new AsyncOperation(callback, state);
+            AsyncOperation.Run(() =>
             {
                 lock (InMemoryServer.Sync)
                 {
                     if (Conversation.Room == null || Conversation.Room.Uri == null) throw new InvalidOperationException("the conference session is not joined");
                 }
-                Connect();
-            }, callback, state);
+                Configure();
+            }, result =>
+            {
+                try { AsyncOperation.End(result); }
+                catch (Exception e) { operation.Complete(null, e); return; }
+                operation.Complete(null, null);
+                Flow.SetState(MediaFlowState.Active);
+            }, null);
+            return operation;
         }
 
         public void EndEstablish(IAsyncResult result) { AsyncOperation.End(result); }
@@ -474,11 +485,16 @@ namespace Microsoft.Rtc.Collaboration
 
         private void Connect()
         {
+            Configure();
+            Flow.SetState(MediaFlowState.Active);
+        }
+
+        private void Configure()
+        {
             InstantMessagingFlow flow = new InstantMessagingFlow(this);
             Conversation.Raise(InstantMessagingFlowConfigurationRequested, this, new InstantMessagingFlowConfigurationRequestedEventArgs(flow));
             Flow = flow;
             SetState(CallState.Established);
-            flow.SetState(MediaFlowState.Active);
         }
 
         internal void Terminate()

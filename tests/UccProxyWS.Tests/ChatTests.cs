@@ -107,12 +107,17 @@ namespace UccProxyWS.Tests
         {
             Client a = Client.Login("sip:chat-a7@example.com");
             Client b = Client.Login("sip:chat-b7@example.com");
+            Client c = Client.Login("sip:chat-c7@example.com");
             a.Answer<SuccessResponse>(a.Execute(new CloseAllOpenImSessionsRequest(a.UserId)));
             Chat(a, b, "a7-b7");
-            b.Next<ImStatusEvent>(e => e.Status == ImStatus.SessionYes);
-            a.Answer<SuccessResponse>(a.Execute(new CloseAllOpenImSessionsRequest(a.UserId)));
+            Chat(a, c, "a7-c7");
+            string closeAll = a.Execute(new CloseAllOpenImSessionsRequest(a.UserId));
             b.Next<ImStatusEvent>(e => e.Status == ImStatus.SessionNo);
-            CloseAll(a, b);
+            c.Next<ImStatusEvent>(e => e.Status == ImStatus.SessionNo);
+            a.Answer<SuccessResponse>(closeAll);
+            a.Answer<SuccessResponse>(closeAll);
+            Assert.Empty(UcmaConferenceManager.GetConferenceMap(a.UserId).Values);
+            CloseAll(a, b, c);
         }
 
         [Fact]
@@ -131,6 +136,7 @@ namespace UccProxyWS.Tests
             Assert.Equal(a.UserId, toC.InvitingParticipant);
             Assert.Equal("welcome", toC.Msg);
             c.Answer<SuccessResponse>(c.Execute(new AcceptImSessionRequest(c.UserId, toC.ConferenceId)));
+            c.Next<ImStatusEvent>(e => e.Status == ImStatus.SessionYes && e.ConferenceId == toC.ConferenceId);
             Assert.Equal(c.UserId, a.Next<ParticipantAddedEvent>().ParticipantId);
             Assert.Equal(c.UserId, b.Next<ParticipantAddedEvent>().ParticipantId);
             Assert.Equal(ParticipantRole.presenter, b.Next<ParticipantRoleChangedEvent>(e => e.UserId == a.UserId).ParticipantRole);

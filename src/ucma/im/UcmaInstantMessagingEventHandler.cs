@@ -1696,8 +1696,9 @@ namespace com.siemens.symphonia.ucma.im
                 else
                 {
                     // Termination only starts here. Entries leave the map later, in
-                    // Conversation_StateChanged, so the map is not changed while this loop runs.
-                    foreach (Conference conf in conferenceMap.Values)
+                    // Conversation_StateChanged, which may run while this loop does, so the loop
+                    // walks a copy of the map's values.
+                    foreach (Conference conf in conferenceMap.GetValues())
                     {
                         if (m_logger.IsDebugEnabled)
                         {
