@@ -136,6 +136,10 @@ namespace UccProxyWS.Tests
                     Assert.IsType(type, serializer.Deserialize(new StringReader(xml.ToString())));
                 }
             }
+            string buddyWithoutProperties = "<UccRequest xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:type=\"AddBuddiesRequest\">" +
+                "<UserId>u1</UserId><Buddies><Buddy><BuddyId>sip:b@example.com</BuddyId></Buddy></Buddies></UccRequest>";
+            AddBuddiesRequest add = (AddBuddiesRequest)new XmlSerializer(typeof(UccRequest)).Deserialize(new StringReader(buddyWithoutProperties));
+            Assert.Empty(add.Buddies.Single().Properties);
         }
     }
 }

@@ -71,9 +71,10 @@ namespace com.siemens.symphonia.ucc.dto
             }
 
             // Rebuilds the dictionary from the array; a repeated Attr makes Add throw, and a null
-            // array throws on Length.
+            // array, as the serializer gives for a buddy sent without properties, gives none.
             set
             {
+                value = value ?? new BuddyProperty[0];
                 this.properties = new Dictionary<BuddyAttr, string>(value.Length);
                 foreach (var item in value)
                 {
