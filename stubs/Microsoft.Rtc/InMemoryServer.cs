@@ -35,6 +35,11 @@ namespace Microsoft.Rtc.Collaboration
                 return new AggregatedPresenceState(States.TryGetValue("userState", out value) ? value : States.Values.Min());
             }
         }
+
+        internal PersonalNote PersonalNote
+        {
+            get { return Note == null ? null : new PersonalNote(Note); }
+        }
     }
 
     /// <summary>Conversations that hear each other: a two-party chat, or a conference once it has a URI.</summary>
@@ -128,7 +133,8 @@ namespace Microsoft.Rtc.Collaboration
             {
                 foreach (PresenceCategory category in categories)
                 {
-                    XElement xml = XElement.Parse(category.CreateInnerDataXml());
+                    string data = category.CreateInnerDataXml();
+                    XElement xml = XElement.Parse(data);
                     if (category.Name == "state")
                     {
                         string type = (string)xml.Attribute(XName.Get("type", "http://www.w3.org/2001/XMLSchema-instance")) ?? "userState";
@@ -141,7 +147,7 @@ namespace Microsoft.Rtc.Collaboration
                     }
                     else
                     {
-                        record.Categories[category.Name] = category.CreateInnerDataXml();
+                        record.Categories[category.Name] = data;
                     }
                 }
             }
@@ -169,7 +175,7 @@ namespace Microsoft.Rtc.Collaboration
                     if (xml != null) categories.Add(new PresenceCategoryWithMetaData(0, 0, new CustomPresenceCategory(name, xml)));
                 }
                 if (Find(uri) == null) return new RemotePresentityNotification(uri, categories, new AggregatedPresenceState(Offline), null);
-                return new RemotePresentityNotification(uri, categories, record.Aggregated, record.Note == null ? null : new PersonalNote(record.Note));
+                return new RemotePresentityNotification(uri, categories, record.Aggregated, record.PersonalNote);
             }
         }
 

@@ -205,7 +205,7 @@ namespace Microsoft.Rtc.Collaboration.Presence
             lock (InMemoryServer.Sync)
             {
                 if (record.States.Count == 0 && record.Note == null) return;
-                args = new LocalPresentityNotificationEventArgs(record.Aggregated, record.Note == null ? null : new PersonalNote(record.Note));
+                args = new LocalPresentityNotificationEventArgs(record.Aggregated, record.PersonalNote);
             }
             EventHandler<LocalPresentityNotificationEventArgs> handler = PresenceNotificationReceived;
             if (subscribed && handler != null) handler(this, args);
