@@ -124,6 +124,7 @@ namespace com.siemens.symphonia.ucma.im
                     // Transfer carries the client's conference id, the call or invitation, and the
                     // request through the async chain to the callback.
                     Transfer transfer = new Transfer(conferenceId, incomingIMCall, null, request);
+                    this.RegisterConversationHandlers(incomingIMCall.Conversation);
                     try
                     {
                         incomingIMCall.BeginAccept(this.EndAcceptCall, transfer);
@@ -137,9 +138,6 @@ namespace com.siemens.symphonia.ucma.im
                         m_logger.Error("AcceptIncomingCall: Exception in imCall.BeginAccept: " + imCallBeginAcceptEx);
                         throw;
                     }
-                    // The conversation handlers are attached only after BeginAccept returns
-                    // without throwing. If it throws, the exception leaves before this line runs.
-                    this.RegisterConversationHandlers(incomingIMCall.Conversation);
                 }
                 else
                 {
