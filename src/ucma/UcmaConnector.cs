@@ -760,6 +760,11 @@ namespace com.siemens.symphonia.ucma
                         reconnectTimer.Dispose();
                         reconnectTimer = null;
                     }
+                    if (m_establishUserEndpointQueue != null)
+                    {
+                        m_establishUserEndpointQueue = new EstablishUserEndpointQueue<UcmaUserAgent>(new EstablishUserEndpointCompleted(OnEstablishUserEndpointCompleted));
+                        m_establishUserEndpointQueue.PlatformConnected = true;
+                    }
                     m_logger.Info(m_logId + "OnEstablishUserEndpointCompleted: Send PLATFORM_RECONNECTED_EVENT to client");
                     UcmaProxyStatusEvent statusevent = new UcmaProxyStatusEvent();
                     statusevent.Status = statusevent.PLATFORM_RECONNECTED_EVENT;
@@ -848,8 +853,9 @@ namespace com.siemens.symphonia.ucma
                         statusevent.Status = statusevent.PLATFORM_CONNECTION_LOST_EVENT;
                         m_eventCallback(statusevent);
 
-                        // The queue is disposed but the field is not set to null. Later
-                        // processRequest calls still enqueue into it.
+                        // The queue is disposed: agents enqueued into it until the reconnect
+                        // succeeds are not established. OnEstablishUserEndpointCompleted then puts a
+                        // new queue in its place.
                         if (m_establishUserEndpointQueue != null)
                         {
                             m_establishUserEndpointQueue.Dispose();

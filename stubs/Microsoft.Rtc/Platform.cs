@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Rtc.Collaboration.ContactsGroups;
 using Microsoft.Rtc.Collaboration.Presence;
@@ -77,9 +79,11 @@ namespace Microsoft.Rtc.Collaboration
         public UserEndpointSettings(string ownerUri, string serverName, int serverPort)
         {
             OwnerUri = ownerUri;
+            ServerName = serverName;
         }
 
         internal string OwnerUri { get; private set; }
+        internal string ServerName { get; private set; }
         public bool AutomaticPresencePublicationEnabled { get; set; }
     }
 
@@ -134,6 +138,7 @@ namespace Microsoft.Rtc.Collaboration
     public class UserEndpoint
     {
         private readonly CollaborationPlatform platform;
+        private readonly string serverName;
         private readonly Dictionary<Type, Delegate> incomingCallHandlers = new Dictionary<Type, Delegate>();
         internal readonly List<Conversation> Conversations = new List<Conversation>();
 
@@ -141,6 +146,7 @@ namespace Microsoft.Rtc.Collaboration
         {
             this.platform = platform;
             OwnerUri = settings.OwnerUri;
+            serverName = settings.ServerName;
             LocalOwnerPresence = new LocalOwnerPresence(this);
             ContactGroupServices = new ContactGroupServices(this);
             PresenceServices = new UserEndpointPresenceServices();
@@ -191,6 +197,9 @@ namespace Microsoft.Rtc.Collaboration
             return AsyncOperation.Run(() =>
             {
                 if (!platform.Started) throw new InvalidOperationException("the collaboration platform is not started");
+                // A server name that does not resolve is a server that can't be reached.
+                try { Dns.GetHostAddresses(serverName); }
+                catch (SocketException e) { throw new Signaling.ConnectionFailureException(serverName + ": " + e.Message); }
                 SetState(LocalEndpointState.Establishing);
                 InMemoryServer.Register(this);
                 SetState(LocalEndpointState.Established);

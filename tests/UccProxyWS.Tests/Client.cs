@@ -32,11 +32,11 @@ namespace UccProxyWS.Tests
         }
 
         /// <summary>A server-mode session with the parameters that match this machine's certificate.</summary>
-        internal static Client OpenServer(string gruu = "sip:uccproxy@example.com;gruu", string port = "6001")
+        internal static Client OpenServer(string gruu = "sip:uccproxy@example.com;gruu", string port = "6001", string ocsServer = "localhost")
         {
             SetExecutionMode("ucma");
             InstallCertificate();
-            return Open("user", "u", "password", "p", "clientversion", "1", "OcsServer", "localhost", "OcsServer.Port", "5061",
+            return Open("user", "u", "password", "p", "clientversion", "1", "OcsServer", ocsServer, "OcsServer.Port", "5061",
                 "AppServer.FQDN", "localhost", "AppServer.CertIssuer", "localhost",
                 "TrustedApplication.Contact.Gruu", gruu, "TrustedApplication.Port", port);
         }

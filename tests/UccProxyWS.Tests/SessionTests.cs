@@ -120,6 +120,21 @@ namespace UccProxyWS.Tests
             Assert.Null(client.Proxy.WaitForMultipleEvents(client.SessionId));
         }
 
+        /// <summary>
+        /// An OcsServer that does not resolve is a server that can't be reached: the client is told
+        /// the connection is lost, and the login waits for the reconnect.
+        /// </summary>
+        [Fact]
+        public void UnreachableServerIsReportedAndTheLoginWaits()
+        {
+            Client client = Client.OpenServer(ocsServer: "ocs.invalid");
+            string login = client.Execute(new LoginUserRequest("sip:dave@example.com", "sip:dave@example.com", "p", com.siemens.symphonia.ucc.enums.PresenceStatus.unknown));
+            UcmaProxyStatusEvent lost = new UcmaProxyStatusEvent();
+            client.Next<UccEvent>(e => IsStatus(e, lost.PLATFORM_CONNECTION_LOST_EVENT));
+            Assert.ThrowsAny<Xunit.Sdk.XunitException>(() => client.Next<UccEvent>(e => (e as UccResponse)?.RequestId == login, 3));
+            client.Close();
+        }
+
         /// <summary>The SOAP interface carries every request, response and event by its base type.</summary>
         [Fact]
         public void EveryMessageTypeSerializesByItsBaseType()
