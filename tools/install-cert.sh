@@ -6,7 +6,13 @@ set -euo pipefail
 store=/usr/share/.mono/certs
 if ls "$store/MY"/*.cer >/dev/null 2>&1; then exit 0; fi
 work=$(mktemp -d)
-openssl req -x509 -newkey rsa:2048 -nodes -keyout "$work/key.pem" -out "$work/cert.pem" -days 3650 -subj "/CN=localhost" 2>/dev/null
+# Mono pads each private-key component to full size, and BoringSSL refuses a non-minimal integer, so take a key without a short one.
+while :; do
+  openssl genrsa -traditional -out "$work/key.pem" 2048 2>/dev/null
+  read -r -a len <<<"$(openssl asn1parse -in "$work/key.pem" | sed -n 's/.* l= *\([0-9]*\) prim: INTEGER.*/\1/p' | tr '\n' ' ')"
+  if (( len[3] >= 256 && len[4] >= 128 && len[5] >= 128 && len[6] >= 128 && len[7] >= 128 && len[8] >= 128 )); then break; fi
+done
+openssl req -x509 -new -key "$work/key.pem" -out "$work/cert.pem" -days 3650 -subj "/CN=localhost"
 # Mono reads a PFX only with the legacy encryption.
 openssl pkcs12 -export -in "$work/cert.pem" -inkey "$work/key.pem" -out "$work/cert.pfx" -passout pass:uccproxy \
   -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
