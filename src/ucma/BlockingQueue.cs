@@ -92,15 +92,15 @@ namespace com.siemens.symphonia.ucma
 
         void Consume()
         {
-            // m_id is incremented without the lock, so two workers may get the same name.
             if(Thread.CurrentThread.Name == null)
-                Thread.CurrentThread.Name = m_name + " T-" + (++m_id);
+                Thread.CurrentThread.Name = m_name + " T-" + Interlocked.Increment(ref m_id);
             // Keep consuming until told otherwise
 
             while (true)
             {
 
                 T[] elements;
+                bool stop = false;
                 lock (locker)
                 {
                     // Loop guards against wake-ups that find the queue already emptied by another
@@ -114,14 +114,15 @@ namespace com.siemens.symphonia.ucma
                     for (int i = 0; i < queueLength; i ++)
                     {
                         T element = taskQ.Dequeue();
-                        // A default element stops this thread at once; elements taken earlier in
-                        // this batch are never processed, and the remaining queue stays for other
-                        // workers. For value types default(T) is never null, so this check never
-                        // fires.
+                        // A default element stops this thread once the elements taken earlier in
+                        // this batch are processed; the remaining queue stays for other workers.
+                        // For value types default(T) is never null, so this check never fires.
                         if (element == null)
                         {
                             m_logger.Debug("null element received, this thread will now be terminated");
-                            return;           // This signals our exit
+                            Array.Resize(ref elements, i);
+                            stop = true;      // This signals our exit
+                            break;
                         }
 
                         m_logger.Debug("Adding element " +element+" for processing");
@@ -131,6 +132,8 @@ namespace com.siemens.symphonia.ucma
                 m_logger.Debug("About to process " + elements.Length + " number of elements");
                 processElements(elements);
                 m_logger.Debug("This thread finished processing " + elements.Length + " number of elements");
+                if (stop)
+                    return;
             } 
         }
     }

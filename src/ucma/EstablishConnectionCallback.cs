@@ -257,16 +257,14 @@ namespace com.siemens.symphonia.ucma
             get { return m_platformConnected; }
             set
             {
-                // The flag is set before the parked list is flushed, so new items go straight to
-                // the base queue from now on.
-                m_platformConnected = value;
-                if (m_platformConnected)
+                // The flag is set and the parked list is flushed under the lock that Enqueue takes,
+                // so new items go straight to the base queue from now on and none stays parked.
+                lock (waitingUserAgents)
                 {
-                    // The count is checked outside the lock, so an item added concurrently at that
-                    // moment may remain parked until the flag is set again.
-                    if (waitingUserAgents.Count > 0)
+                    m_platformConnected = value;
+                    if (m_platformConnected)
                     {
-                        lock (waitingUserAgents)
+                        if (waitingUserAgents.Count > 0)
                         {
                             // Flushes all parked agents in one call and then empties the list
                             // under the same lock, so none is enqueued twice.
@@ -281,14 +279,15 @@ namespace com.siemens.symphonia.ucma
         public override void Enqueue(T item)
         {
             // While the platform is disconnected, items are held back; nothing reaches
-            // processElements until PlatformConnected becomes true.
-            if (m_platformConnected)
+            // processElements until PlatformConnected becomes true. The stop elements of Dispose
+            // are never held back.
+            lock (waitingUserAgents)
             {
-                base.Enqueue(item);
-            }
-            else
-            {
-                lock (waitingUserAgents)
+                if (m_platformConnected || item == null)
+                {
+                    base.Enqueue(item);
+                }
+                else
                 {
                     waitingUserAgents.Add(item);
                 }
@@ -330,8 +329,10 @@ namespace com.siemens.symphonia.ucma
 
         public bool ContainsKey(TKey key)
         {
-            // Unlike Add and Remove, this read is not taken under syncRoot.
-            return d.ContainsKey(key);
+            lock (syncRoot)
+            {
+                return d.ContainsKey(key);
+            }
         }
 
         public ICollection<TKey> Keys
@@ -380,7 +381,10 @@ namespace com.siemens.symphonia.ucma
         {
             get
             {
-                return d[key];
+                lock (syncRoot)
+                {
+                    return d[key];
+                }
             }
             set
             {
@@ -409,7 +413,10 @@ namespace com.siemens.symphonia.ucma
 
         public bool Contains(KeyValuePair<TKey, TValue> item)
         {
-            return ((ICollection<KeyValuePair<TKey, TValue>>)d).Contains(item);
+            lock (syncRoot)
+            {
+                return ((ICollection<KeyValuePair<TKey, TValue>>)d).Contains(item);
+            }
         }
 
         public void CopyTo(KeyValuePair<TKey, TValue>[] array, int arrayIndex)

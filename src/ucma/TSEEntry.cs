@@ -105,9 +105,8 @@ namespace com.siemens.symphonia.ucma
                         foreach (TrustedApplicationPool pool in applicationPools)
                         {
                             TrustedService trustedService = getTrustedService(pool);
-                            // getTrustedService returns null on failure, which throws here; the
-                            // catch then falls back to the first pool.
-                            if (trustedService.Fqdn.Equals(appServerFQDN))
+                            // getTrustedService returns null on failure; that pool is skipped.
+                            if (trustedService != null && trustedService.Fqdn.Equals(appServerFQDN))
                             {
                                 return pool;
                             }
@@ -201,6 +200,11 @@ namespace com.siemens.symphonia.ucma
                 trustedService = trustedPool.ApplicationServerTrustedServices.ElementAt(0);
             }
             catch (InvalidOperationException e)
+            {
+                exception = e;
+                errorMessage = e.Message;
+            }
+            catch (ArgumentOutOfRangeException e)
             {
                 exception = e;
                 errorMessage = e.Message;

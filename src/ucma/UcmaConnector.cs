@@ -45,7 +45,7 @@ namespace com.siemens.symphonia.ucma
 
         /// <summary>
         /// Requests are run one at a time through processRequest. The queue is disposed and set to
-        /// null on termination, so later enqueues are only valid after a new Open.
+        /// null on termination; a new Open creates it again.
         /// </summary>
         private InputQueue<PendingRequest> m_inputQueue;
         private EstablishUserEndpointQueue<UcmaUserAgent> m_establishUserEndpointQueue;
@@ -106,6 +106,14 @@ namespace com.siemens.symphonia.ucma
                 }
                 return false;
             }
+            if (m_inputQueue == null)
+            {
+                m_inputQueue = new InputQueue<PendingRequest>(new InputQueueProcessElement(processRequest));
+            }
+            if (m_establishUserEndpointQueue == null)
+            {
+                m_establishUserEndpointQueue = new EstablishUserEndpointQueue<UcmaUserAgent>(new EstablishUserEndpointCompleted(OnEstablishUserEndpointCompleted));
+            }
             m_eventCallback = eventCallback;
             m_sessionId = sessionId;
             m_logId = "sessionId=" + sessionId + ":";
@@ -155,9 +163,8 @@ namespace com.siemens.symphonia.ucma
         public UccResponse Execute(UccRequest request)
         {
             m_logger.Info("UcmaConnector Execute()");
-            // Request ids are the connector-wide counter as a decimal string, starting at "1". The
-            // increment is not atomic, even though the field is volatile.
-            String requestId = Convert.ToString(++m_requestId);
+            // Request ids are the connector-wide counter as a decimal string, starting at "1".
+            String requestId = Convert.ToString(Interlocked.Increment(ref m_requestId));
             request.RequestId = requestId;
 
             RequestResponse requestResponse = new RequestResponse(requestId, request.UserId, request);
@@ -175,17 +182,20 @@ namespace com.siemens.symphonia.ucma
 
             String userId = request.UserId;
             UcmaUserAgent userAgent;
-            m_userAgents.TryGetValue(userId, out userAgent);
-
-            // The first request for a user creates its agent and queues endpoint establishment.
-            // Later requests reuse the agent from m_userAgents.
-            if (userAgent == null)
+            lock (m_userAgents)
             {
-                m_logger.Info("No UserAgent for " + userId + ", creating new agent and calling establishEndpoint");
-                userAgent = new UcmaUserAgent(userId);
-                m_userAgents.Add(userId, userAgent);
-                m_establishUserEndpointQueue.Enqueue(userAgent);
-                m_logger.Info("establishEndpoint Called for "+ userId); 
+                m_userAgents.TryGetValue(userId, out userAgent);
+
+                // The first request for a user creates its agent and queues endpoint establishment.
+                // Later requests reuse the agent from m_userAgents.
+                if (userAgent == null)
+                {
+                    m_logger.Info("No UserAgent for " + userId + ", creating new agent and calling establishEndpoint");
+                    userAgent = new UcmaUserAgent(userId);
+                    m_userAgents.Add(userId, userAgent);
+                    m_establishUserEndpointQueue.Enqueue(userAgent);
+                    m_logger.Info("establishEndpoint Called for "+ userId); 
+                }
             }
 
             PendingRequest pendingRequest = new PendingRequest(userAgent, request, new PendingRequestResponse(OnPendingRequestResponse));
@@ -424,7 +434,7 @@ namespace com.siemens.symphonia.ucma
                     m_NeedReconnect = false;
                     if (reconnectTimer != null)
                     {
-                        reconnectTimer.Change(-1, -1);
+                        reconnectTimer.Dispose();
                         reconnectTimer = null;
                     }
                     m_logger.Info(m_logId + "PlatformStartupCompleted: Send PLATFORM_RECONNECTED_EVENT to client");
@@ -534,12 +544,11 @@ namespace com.siemens.symphonia.ucma
         }
 
         /// <summary>
-        /// m_shuttingDown is cleared before EndShutdown, so a new Open is allowed even if the
-        /// shutdown failed.
+        /// m_shuttingDown is cleared after EndShutdown, so a new Open is allowed even if the
+        /// shutdown failed, and only once the old platform is gone.
         /// </summary>
         private void PlatformShutdownCompleted(IAsyncResult asyncResult)
         {
-            m_shuttingDown = false;
             try
             {
                 m_collabPlatform.EndShutdown(asyncResult);
@@ -553,6 +562,7 @@ namespace com.siemens.symphonia.ucma
                 m_logger.Error(m_logId + "PlatformStartupCompleted:EndShutdown failed", ex);
             }
             m_collabPlatform = null;
+            m_shuttingDown = false;
         }
 
         /// <summary>
@@ -755,8 +765,6 @@ namespace com.siemens.symphonia.ucma
                     m_NeedReconnect = false;
                     if (reconnectTimer != null)
                     {
-                        // Unlike the platform and GRUU paths, this path disposes the timer rather
-                        // than only stopping it.
                         reconnectTimer.Dispose();
                         reconnectTimer = null;
                     }
@@ -899,7 +907,7 @@ namespace com.siemens.symphonia.ucma
                     m_NeedReconnect = false;
                     if (reconnectTimer != null)
                     {
-                        reconnectTimer.Change(-1, -1);
+                        reconnectTimer.Dispose();
                         reconnectTimer = null;
                     }
                     m_logger.Info(m_logId + "OnReconnectTimerGruu: Send PLATFORM_RECONNECTED_EVENT to client");

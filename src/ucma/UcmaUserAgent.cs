@@ -598,12 +598,16 @@ namespace com.siemens.symphonia.ucma
         public void DestroyUserEndpoint()
         {
             m_logger.Info(m_logId + ":DestroyUserEndpoint: user endpoint must be destroyed");
-            // unsubscribe all events from user endpoint
-            ShutdownEventHandler();
+            // an endpoint already terminated by the server, or never created, is gone already
+            if (m_userEndpoint != null)
+            {
+                // unsubscribe all events from user endpoint
+                ShutdownEventHandler();
 
-            // terminate asynchron in background
-            m_userEndpoint.BeginTerminate(null, null);
-            m_userEndpoint = null;
+                // terminate asynchron in background
+                m_userEndpoint.BeginTerminate(null, null);
+                m_userEndpoint = null;
+            }
 
             // mark as disconnected
             bool gotLock = false;
