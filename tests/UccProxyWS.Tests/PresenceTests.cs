@@ -140,6 +140,7 @@ namespace UccProxyWS.Tests
                 Assert.Equal("sip:nosy@example.com", changed.Presentity);
                 Assert.Equal(permission, changed.Permission);
             }
+            client.Answer<SuccessResponse>(client.Execute(new AcknowledgeSubscriptionRequest(client.UserId, new List<PresenceSubscription>())));
             client.Close();
         }
 
@@ -156,7 +157,7 @@ namespace UccProxyWS.Tests
         [InlineData(8000, PresenceStatus.busyIdle)]
         [InlineData(10000, PresenceStatus.dnd)]
         [InlineData(12500, PresenceStatus.beRightBack)]
-        [InlineData(13000, PresenceStatus.unknown)]
+        [InlineData(13000, PresenceStatus.beRightBack)]
         [InlineData(16000, PresenceStatus.away)]
         [InlineData(18500, PresenceStatus.offline)]
         [InlineData(-5, PresenceStatus.unknown)]
@@ -191,6 +192,9 @@ namespace UccProxyWS.Tests
             PrivacyListChangedEvent unblocked = PresenceUtils.CreatePrivacyListChangedEvent("u", new List<string> { "b" }, new List<string> { "a", "b" });
             Assert.Equal(new[] { "a" }, unblocked.PrivacyList.Select(s => s.Presentity));
             Assert.All(unblocked.PrivacyList, s => Assert.Equal(Permission.accept, s.Permission));
+
+            PrivacyListChangedEvent both = PresenceUtils.CreatePrivacyListChangedEvent("u", new List<string> { "b", "c" }, new List<string> { "a", "b" });
+            Assert.Equal(new[] { "c:block", "a:accept" }, both.PrivacyList.Select(s => s.Presentity + ":" + s.Permission));
 
             PrivacyListChangedEvent allUnblocked = PresenceUtils.CreatePrivacyListChangedEvent("u", none, new List<string> { "a", "b" });
             Assert.Equal(2, allUnblocked.PrivacyList.Count(s => s.Permission == Permission.accept));

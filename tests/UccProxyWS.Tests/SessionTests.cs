@@ -146,6 +146,7 @@ namespace UccProxyWS.Tests
                 foreach (Type type in all.Where(t => t.IsSubclassOf(baseType) && !t.IsAbstract))
                 {
                     object message = Activator.CreateInstance(type, true);
+                    Assert.NotNull(message.ToString());
                     StringWriter xml = new StringWriter();
                     serializer.Serialize(xml, message);
                     Assert.IsType(type, serializer.Deserialize(new StringReader(xml.ToString())));

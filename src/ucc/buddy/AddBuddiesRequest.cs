@@ -38,9 +38,12 @@ namespace com.siemens.symphonia.ucc.buddy
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(base.ToString()).Append(", buddies=");
-            foreach (Buddy buddy in buddies)
+            if (buddies != null)
             {
-                sb.Append("[").Append(buddy.ToString()).Append("]");
+                foreach (Buddy buddy in buddies)
+                {
+                    sb.Append("[").Append(buddy.ToString()).Append("]");
+                }
             }
             return sb.ToString();
         }

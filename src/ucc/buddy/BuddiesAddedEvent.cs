@@ -44,8 +44,7 @@ namespace com.siemens.symphonia.ucc.buddy
         {
             StringBuilder ret = new StringBuilder();
 
-            // List.ToString prints only the type name; throws if buddyList is null.
-            ret.Append(base.ToString()).Append(", buddyList=").Append(buddyList.ToString());
+            ret.Append(base.ToString()).Append(", buddyList=").Append(buddyList == null ? null : String.Join(",", buddyList));
 
             return ret.ToString();
         }

@@ -41,9 +41,12 @@ namespace com.siemens.symphonia.ucc.buddy
          StringBuilder sb = new StringBuilder();
          sb.Append(base.ToString())
             .Append(", buddyList=");
-         foreach (Buddy buddy in buddyList)
-         { 
-           sb.Append(buddy.ToString());
+         if (buddyList != null)
+         {
+            foreach (Buddy buddy in buddyList)
+            { 
+              sb.Append(buddy.ToString());
+            }
          }
          
          return sb.ToString();

@@ -51,9 +51,7 @@ namespace com.siemens.symphonia.ucc.connector
         public override String ToString()
         {
             StringBuilder s = new StringBuilder();
-            // Capabilities must be set before logging, because calling ToString on a null field
-            // throws here.
-            s.Append(base.ToString()).Append(", capabilities=").Append(this.capabilities.ToString());
+            s.Append(base.ToString()).Append(", capabilities=").Append(this.capabilities);
             return s.ToString();
 
         }

@@ -69,10 +69,13 @@ namespace com.siemens.symphonia.ucc.im
                 Append(conferenceId).Append(", subject=").Append(subject).Append(", msg=").Append(msg).Append(", chatPartnerIds=[");
             // Each partner is followed by ";", so two partners a and b give "[a;b;]" and an empty
             // list gives "[]".
-            foreach (string ctp in chatPartnerIds)
+            if (chatPartnerIds != null)
             {
-                sb.Append(ctp);
-                sb.Append(";");
+                foreach (string ctp in chatPartnerIds)
+                {
+                    sb.Append(ctp);
+                    sb.Append(";");
+                }
             }
             sb.Append("]");
             return sb.ToString();

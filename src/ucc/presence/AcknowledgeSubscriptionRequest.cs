@@ -49,10 +49,12 @@ namespace com.siemens.symphonia.ucc.presence
             StringBuilder messageBuffer = new StringBuilder();
             messageBuffer.Append(base.ToString()).Append(", subscriptionStatusList=");
 
-            // Throws if the list was never set, as happens after the parameterless constructor.
-            foreach (PresenceSubscription presenceSubscription in subscriptionStatusList)
+            if (subscriptionStatusList != null)
             {
-                messageBuffer.Append(presenceSubscription.ToString());
+                foreach (PresenceSubscription presenceSubscription in subscriptionStatusList)
+                {
+                    messageBuffer.Append(presenceSubscription.ToString());
+                }
             }
 
             return messageBuffer.ToString();
@@ -68,6 +70,7 @@ namespace com.siemens.symphonia.ucc.presence
                 m_logger.Debug("execute: %%% AcknowledgeSubscriptionRequest %%% received: " + request.Request.ToString());
             List<ContainerUpdateOperation> listOfOperations = new List<ContainerUpdateOperation>(0);
             ContainerUpdateOperation containerUpdateOperation;
+            Exception failure = null;
 
             foreach (PresenceSubscription _presenceSubscription in subscriptionStatusList)
             {
@@ -96,12 +99,14 @@ namespace com.siemens.symphonia.ucc.presence
                 {
                     // A failing entry is logged and skipped; the rest of the batch still goes out.
                     m_logger.Error("ContainerUpdateOperation failed:" + m_logId, e);
+                    failure = e;
                 }
             }
 
             UcmaUserAgent userAgent;
             LocalOwnerPresence owner;
-            // With no operations, no response is sent at all, neither success nor failure.
+            // With no operations nothing is sent to the server: an empty list succeeds at once, a
+            // list whose every entry failed fails.
             if (listOfOperations.Count > 0)
             {
                 userAgent = request.UserAgent;
@@ -127,6 +132,13 @@ namespace com.siemens.symphonia.ucc.presence
             {
                 if (m_logger.IsDebugEnabled)
                     m_logger.Debug("execute: Count of ContainerUpdateOperation is 0 -> nothing to do");
+                if (failure != null)
+                {
+                    PresenceUtils.sendFailedResponse(request, "OCS Exception occured", failure);
+                    return;
+                }
+                request.Response = new SuccessResponse(request.Request.RequestId, request.Request.UserId);
+                request.RequestFinishedCallback(request, null);
             }
         }
 

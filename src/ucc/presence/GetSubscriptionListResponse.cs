@@ -30,8 +30,7 @@ namespace com.siemens.symphonia.ucc.presence
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            // Prints the List's type name, not its entries, and throws if the list is null.
-            sb.Append(base.ToString()).Append(", presentitiesList=").Append(presentitiesList.ToString());
+            sb.Append(base.ToString()).Append(", presentitiesList=").Append(presentitiesList == null ? null : String.Join(",", presentitiesList));
             return sb.ToString();
         }
     }

@@ -45,10 +45,8 @@ namespace com.siemens.symphonia.ucc.presence
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            // Throws when presentities is null, e.g. after the parameterless constructor.
-            // List.ToString prints the type name, not the elements.
             sb.Append(base.ToString())
-             .Append(", presentities=").Append(presentities.ToString());
+             .Append(", presentities=").Append(presentities == null ? null : String.Join(",", presentities));
 
             return sb.ToString();
         }

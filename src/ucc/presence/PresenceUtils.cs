@@ -167,9 +167,8 @@ namespace com.siemens.symphonia.ucc.presence
         {
             PresenceStatus result = PresenceStatus.unknown;
 
-            // A value outside every range yields unknown, e.g. 12000 to 14999 (12500 is caught
-            // earlier as an exact value) and all negatives other than -1. Example: 4600 gives
-            // activeIdle, 16000 gives away.
+            // A value outside every range yields unknown, e.g. all negatives other than -1.
+            // Example: 4600 gives activeIdle, 13000 gives beRightBack, 16000 gives away.
             if (userStatus >= 0 && userStatus <= 4499)       //0 to 4499 : Available*, -1 is Unknown, even it is covered
                 result = PresenceStatus.active;
             else if (userStatus >= 4500 && userStatus <= 5999) // Idles 4500 up to 5999
@@ -180,6 +179,8 @@ namespace com.siemens.symphonia.ucc.presence
                 result = PresenceStatus.busyIdle;
             else if (userStatus >= 9000 && userStatus <= 11999)       //10 to 11 are OnThePhone states which are among Busies
                 result = PresenceStatus.dnd;
+            else if (userStatus >= 12000 && userStatus <= 14999) // Be right back
+                result = PresenceStatus.beRightBack;
             else if (userStatus >= 15000 && userStatus <= 17999)       //15 to 17 are Away states, 13999 is non existent OOF state, so no check for it
                 result = PresenceStatus.away;
             else if (userStatus >= 18000) // Inactive states, 18000 is Offline, no check for its existence as final else will take care of everything else other than available values
@@ -432,12 +433,11 @@ namespace com.siemens.symphonia.ucc.presence
                     m_logger.Debug("Content of currentMembersBlocked: " + oldBlockedToStr);
                 }
                 
-                // more blocks than previously known, new added blocks will be reported
-                if (currentMembersBlocked.Count > oldMembersBlocked.Count)
+                // new added blocks and new deleted blocks (unblocked contacts) are both reported
                 {
                     if (m_logger.IsDebugEnabled)
                     {
-                        m_logger.Debug("more members in current member list -> new blocked users");
+                        m_logger.Debug("members only in current member list -> new blocked users");
                     }
                     foreach (string contact in currentMembersBlocked)
                     {
@@ -452,12 +452,10 @@ namespace com.siemens.symphonia.ucc.presence
                     }
 
                 }
-                // more old blocks existing, new deleted blocks will bereported eg. unblocked contacts
-                else
                 {
                     if (m_logger.IsDebugEnabled)
                     {
-                        m_logger.Debug("more members in old member list -> new accepted users");
+                        m_logger.Debug("members only in old member list -> new accepted users");
                     }
                     foreach (string contact in oldMembersBlocked)
                     {

@@ -45,10 +45,13 @@ namespace com.siemens.symphonia.ucc.presence
             StringBuilder ret = new StringBuilder();
 
             ret.Append(base.ToString()).Append(", privacyList=");
-            // Throws if privacyList is null; entries are concatenated with no separator.
-            foreach (var privacySubscription in privacyList)
+            // Entries are concatenated with no separator.
+            if (privacyList != null)
             {
-                ret.Append(privacySubscription.ToString());
+                foreach (var privacySubscription in privacyList)
+                {
+                    ret.Append(privacySubscription.ToString());
+                }
             }
 
             return ret.ToString();

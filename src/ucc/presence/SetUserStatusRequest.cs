@@ -68,7 +68,7 @@ namespace com.siemens.symphonia.ucc.presence {
         {
             StringBuilder ret = new StringBuilder();
 
-            ret.Append(base.ToString()).Append("status=").Append(status.ToString());
+            ret.Append(base.ToString()).Append("status=").Append(status);
 
             return ret.ToString();
         }

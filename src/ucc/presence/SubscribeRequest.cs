@@ -41,15 +41,11 @@ namespace com.siemens.symphonia.ucc.presence
 
         #region instance methods
 
-        /// <summary>
-        /// List.ToString prints only the type name, not the entries, and throws when presentities
-        /// is null.
-        /// </summary>
         public override String ToString()
         {
             StringBuilder ret = new StringBuilder();
 
-            ret.Append(base.ToString()).Append(", presentities=").Append(presentities.ToString());
+            ret.Append(base.ToString()).Append(", presentities=").Append(presentities == null ? null : String.Join(",", presentities));
 
             return ret.ToString();
         }

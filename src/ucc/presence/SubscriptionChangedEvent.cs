@@ -44,10 +44,8 @@ namespace com.siemens.symphonia.ucc.presence
         public override string ToString()
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            // Throws when the list is null, e.g. after the parameterless constructor;
-            // List.ToString prints only the type name.
             sb.Append(base.ToString())
-             .Append(", subscriptionChangeList=").Append(subscriptionChangeList.ToString());
+             .Append(", subscriptionChangeList=").Append(subscriptionChangeList == null ? null : string.Join(",", subscriptionChangeList));
 
             return sb.ToString();
         }

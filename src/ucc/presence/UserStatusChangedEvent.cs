@@ -30,7 +30,7 @@ namespace com.siemens.symphonia.ucc.presence {
         public override string ToString() {
             StringBuilder sb = new StringBuilder();
             sb.Append(base.ToString())
-                .Append(", status=").Append(status.ToString());
+                .Append(", status=").Append(status);
             return sb.ToString();
         }
     }

@@ -34,8 +34,7 @@ namespace com.siemens.symphonia.ucc.presence
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            // Throws when statusList is null; the list prints only its type name, not its items.
-            sb.Append(base.ToString()).Append(", statusList=").Append(statusList.ToString());
+            sb.Append(base.ToString()).Append(", statusList=").Append(statusList == null ? null : string.Join(",", statusList));
             return sb.ToString();
         }
 
