@@ -32,6 +32,17 @@ namespace UccProxyWS.Tests
             alice.Close();
         }
 
+        /// <summary>A card with an empty name and an email given empty first still makes the buddy.</summary>
+        [Fact]
+        public void SparseContactCardStillGivesTheBuddy()
+        {
+            Client erin = Client.Login("sip:erin@example.com");
+            Dictionary<BuddyAttr, string> frank = BuddyList(erin).Single(b => b.BuddyId == "sip:frank@example.com").Properties;
+            Assert.False(frank.ContainsKey(BuddyAttr.DisplayName));
+            Assert.Equal("frank@example.com", frank[BuddyAttr.Email]);
+            erin.Close();
+        }
+
         [Fact]
         public void UserWithoutContactsGetsThePlaceholderBuddy()
         {

@@ -115,7 +115,8 @@ namespace UccProxyWS.Tests
             b.Next<ImStatusEvent>(e => e.Status == ImStatus.SessionNo);
             c.Next<ImStatusEvent>(e => e.Status == ImStatus.SessionNo);
             a.Answer<SuccessResponse>(closeAll);
-            a.Answer<SuccessResponse>(closeAll);
+            a.Answer<GetImStatisticResponse>(a.Execute(new GetImStatisticRequest(a.UserId)));
+            Assert.ThrowsAny<Xunit.Sdk.XunitException>(() => a.Next<UccResponse>(e => e.RequestId == closeAll, 0));
             Assert.Empty(UcmaConferenceManager.GetConferenceMap(a.UserId).Values);
             CloseAll(a, b, c);
         }

@@ -126,6 +126,7 @@ namespace com.siemens.symphonia.ucma.contacts
             m_contactUris.Clear();
             m_contactsFilled = false;
             m_contactCardsFilled = false;
+            m_buddies = null;
             ContactGroupServices cgs = m_userEndpoint.ContactGroupServices;
             cgs.NotificationReceived += new EventHandler<ContactGroupNotificationEventArgs>(ContactGroupServices_NotificationReceived_Buddy);
             cgs.SubscriptionStateChanged += new EventHandler<SubscriptionStateChangedEventArgs>(ContactGroupServices_SubscriptionStateChanged_Buddy);
@@ -334,9 +335,9 @@ namespace com.siemens.symphonia.ucma.contacts
         private void RemotePresence_PresenceNotificationReceived(object sender, RemotePresentitiesNotificationEventArgs e)
         {
             m_logger.Info("RemotePresence_PresenceNotificationReceived: *** new event received ***");
-            // The list is replaced on every notification, so only the buddies of the last
-            // notification reach the response.
-            m_buddies = new List<Buddy>();
+            // The list is made by the first notification of a query; later ones add to it.
+            if (m_buddies == null)
+                m_buddies = new List<Buddy>();
             try
             {
                 foreach (RemotePresentityNotification notification in e.Notifications)
@@ -448,16 +449,15 @@ namespace com.siemens.symphonia.ucma.contacts
 
                                         XmlNodeList nodes = node3.ChildNodes;
                                         // Only the first child of name is checked for displayName;
-                                        // the text taken is the whole name element with newlines
-                                        // removed.
+                                        // the text taken is that element's with newlines removed.
                                         XmlNode rnode = nodes[0];
-                                        if (rnode.Name.Equals("displayName"))
+                                        if (rnode != null && rnode.Name.Equals("displayName"))
                                         {
                                             if (m_logger.IsDebugEnabled)
                                             {
                                                 m_logger.Debug("RemotePresence_PresenceNotificationReceived: displayName found");
                                             }
-                                            String text = node3.InnerText.Replace("\n", "");
+                                            String text = rnode.InnerText.Replace("\n", "");
                                             // String.Replace never returns null, so this check
                                             // always passes.
                                             if (text != null)
@@ -611,14 +611,13 @@ namespace com.siemens.symphonia.ucma.contacts
                     buddy.Properties = buddyProperties;
                     m_buddies.Add(buddy);
                 }
-                // Any exception above skips this, leaving the flag false so
-                // SubscribeToRemoteUsersCompleted keeps waiting.
                 m_contactCardsFilled = true;
             }
             catch (Exception e2)
             {
                 // Failures are logged only at debug level and no failed response is sent from
-                // here.
+                // here; the buddies built so far are answered.
+                m_contactCardsFilled = true;
                 if (m_logger.IsDebugEnabled)
                 {
                     m_logger.Debug("RemotePresence_PresenceNotificationReceived: Exception occured: " + e2.Message);
@@ -682,8 +681,8 @@ namespace com.siemens.symphonia.ucma.contacts
         }
 
         /// <summary>
-        /// Keeps the first non-empty value for an attribute; a later value is dropped. If an empty
-        /// value is already stored, Add throws because the key exists.
+        /// Keeps the first non-empty value for an attribute; a later value is dropped. An empty
+        /// value stored earlier is replaced.
         /// </summary>
         private void AddProperty(BuddyAttr attr, string value, ref Dictionary<BuddyAttr, string> properties)
         {
@@ -702,7 +701,7 @@ namespace com.siemens.symphonia.ucma.contacts
                 return;
             }
 
-            properties.Add(attr, value);
+            properties[attr] = value;
         }
 
         private void SubscribeToRemoteUsersCompleted(IAsyncResult result)
@@ -713,16 +712,15 @@ namespace com.siemens.symphonia.ucma.contacts
             PendingRequest request = result.AsyncState as PendingRequest;
             try
             {
-                // Waits until a card notification has been fully parsed; if parsing threw or no
-                // notification came, this loop never ends.
+                UserEndpointPresenceServices pdi_conversion = request.UserAgent.UserEndpoint.PresenceServices;
+                // EndPresenceQuery runs before the wait, so a failed query, which brings no
+                // notification, is answered at once.
+                pdi_conversion.EndPresenceQuery(result);
+                // Waits until a card notification has been handled.
                 while (!m_contactCardsFilled)
                 {
                     Thread.Sleep(100);
                 }
-                UserEndpointPresenceServices pdi_conversion = request.UserAgent.UserEndpoint.PresenceServices;
-                // EndPresenceQuery runs after the wait, so a query failure is only seen once cards
-                // were processed.
-                pdi_conversion.EndPresenceQuery(result);
                 SendResponse(request);
                 Unsubscribe(request);
             }

@@ -81,8 +81,7 @@ namespace com.siemens.symphonia.ucma.im
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            // Appending the list prints its type name, not its entries.
-            sb.Append("foreignConferenceId=").Append(foreignConferenceId).Append(", ocsConferenceId=").Append(ocsConferenceId).Append(", ownerUserId=").Append(ownerUserId).Append(", conferenceUri=").Append(conferenceUri).Append(", participantUserIds=").Append(participantUserIds);
+            sb.Append("foreignConferenceId=").Append(foreignConferenceId).Append(", ocsConferenceId=").Append(ocsConferenceId).Append(", ownerUserId=").Append(ownerUserId).Append(", conferenceUri=").Append(conferenceUri).Append(", participantUserIds=").Append(participantUserIds == null ? null : String.Join(",", participantUserIds));
             return sb.ToString();
         }
 

@@ -351,6 +351,9 @@ namespace com.siemens.symphonia.ucma.im
                     try
                     {
                         incomingIMCall.Decline();
+                        // No conversation handlers are attached to a declined call, so its entry
+                        // is removed here.
+                        UcmaConferenceManager.RemoveConference(m_UserId, incomingIMCall.Conversation.Id);
                         if (m_logger.IsDebugEnabled)
                         {
                             m_logger.Debug("DeclineIncomingCall succeded for user: " + m_UserId + " Call id=" + incomingIMCall.CallId);
@@ -1670,9 +1673,9 @@ namespace com.siemens.symphonia.ucma.im
 
         /// <summary>
         /// Terminates every chat of this user. An empty or missing map completes the request at
-        /// once. Otherwise the same request is passed to each TerminateImCall, so each termination
-        /// that ends completes it again. The first termination that throws stops the loop, and the
-        /// exception is rethrown.
+        /// once. Otherwise the same request is passed to each TerminateImCall, and the first
+        /// termination that ends completes it; the others are not answered again. The first
+        /// termination that throws stops the loop, and the exception is rethrown.
         /// </summary>
         internal void CloseAllImSessions(PendingRequest request)
         {
@@ -1693,6 +1696,13 @@ namespace com.siemens.symphonia.ucma.im
                 }
                 else
                 {
+                    PendingRequestResponse requestFinished = request.RequestFinishedCallback;
+                    int completed = 0;
+                    request.RequestFinishedCallback = delegate (PendingRequest finishedRequest, Exception ex)
+                    {
+                        if (System.Threading.Interlocked.Exchange(ref completed, 1) == 0)
+                            requestFinished(finishedRequest, ex);
+                    };
                     // Termination only starts here. Entries leave the map later, in
                     // Conversation_StateChanged, which may run while this loop does, so the loop
                     // walks a copy of the map's values.

@@ -110,6 +110,7 @@ namespace com.siemens.symphonia.ucma.presence {
         }
 
         void LocalOwnerPresence_ContainerNotificationReceived(object sender, ContainerNotificationEventArgs e) {
+          try {
             m_logger.Info("LocalOwnerPresence_ContainerNotificationReceived: *** new event received for " + this.m_logId + " ***");
             // look for data for the ALL Blocked Container
             foreach(ContainerMembership container in e.ContainerList) {
@@ -158,6 +159,9 @@ namespace com.siemens.symphonia.ucma.presence {
                     }
                 }
             }
+          } catch(Exception e1) {
+            m_logger.Error("LocalOwnerPresence_ContainerNotificationReceived: failed: " + m_logId, e1);
+          }
         }
 
         /// <summary>
