@@ -49,6 +49,7 @@ namespace UccProxyWS
          presenceSubscription.Permission = Permission.prompt;
          presenceSubscription.Preference = Permission.block;
          presenceSubscription.Presentity = "dontKnow";
+         listPrivacyRelation.Add(presenceSubscription);
          allEvents.Add(new PrivacyListChangedEvent("user#1", listPrivacyRelation));
          allEvents.Add(new ReceivedMsgEvent("user#1", "conf#1", "partner#1", "message"));
          allEvents.Add(new SubscriptionChangedEvent("user#1", listPrivacyRelation));
@@ -78,11 +79,13 @@ namespace UccProxyWS
       internal void OnEventTimer(Object stateInfo)
       //----------------------------------------------------------------------
       {
-         if (cnt >= allEvents.Count) {
-            cnt = 0;
-         }
+         lock (allEvents) {
+            if (cnt >= allEvents.Count) {
+               cnt = 0;
+            }
 
-         FireEvent(allEvents[cnt++]);
+            FireEvent(allEvents[cnt++]);
+         }
       }
 
       //----------------------------------------------------------------------
@@ -91,7 +94,7 @@ namespace UccProxyWS
       {
          if (eventTimer != null) {
             // stop the timer
-            eventTimer.Change(-1, -1);
+            eventTimer.Dispose();
             eventTimer = null;
          }
       }

@@ -99,6 +99,7 @@ namespace UccProxyWS
          ErrorCode = null;
          int clientVersion = 1;
          int sessionRefreshPeriod = -1;
+         int value;
 
          logSessionParameter(parameters);
 
@@ -109,10 +110,10 @@ namespace UccProxyWS
          foreach (SessionParameter parameter in parameters) {
             switch (parameter.Name) {
                case "clientversion":
-                  int.TryParse(parameter.Value, out clientVersion);
+                  if (int.TryParse(parameter.Value, out value)) clientVersion = value;
                   break;
                case "sessionRefreshPeriod":
-                  int.TryParse(parameter.Value, out sessionRefreshPeriod);
+                  if (int.TryParse(parameter.Value, out value)) sessionRefreshPeriod = value;
                   break;
             }
          }
@@ -311,6 +312,7 @@ namespace UccProxyWS
             presenceSubscription.Permission = Permission.prompt;
             presenceSubscription.Preference = Permission.block;
             presenceSubscription.Presentity = "dontKnow";
+            listPrivacyRelation.Add(presenceSubscription);
             eventQueue.Enqueue(new PrivacyListChangedEvent("user#1", listPrivacyRelation));
             eventQueue.Enqueue(new ReceivedMsgEvent("user#1", "conf#1", "partner#1", "message"));
             eventQueue.Enqueue(new SubscriptionChangedEvent("user#1", listPrivacyRelation));

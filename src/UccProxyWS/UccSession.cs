@@ -54,7 +54,10 @@ namespace UccProxyWS
             this.ocsObject = new UcmaConnector();
          }
 
-         ocsObject.Open(parameters, new FireEventCallback(this.FireEvent), this.sessionId);
+         if (!ocsObject.Open(parameters, new FireEventCallback(this.FireEvent), this.sessionId)) {
+            ocsObject.Close();
+            throw new Exception("opening the connection failed");
+         }
          if (sessionRefreshPeriod <= 0)
             sessionRefreshPeriod = SESSION_REFRESH_PERIOD;
          if (sessionRefreshPeriod > 0) {
@@ -63,7 +66,9 @@ namespace UccProxyWS
                sessionRefreshPeriod = SESSION_REFRESH_PERIOD;
             this.maxSessionAge = new TimeSpan(0, 0, 0, 0, sessionRefreshPeriod*2); // The session is closed after 2 unsuccessfully refreshes.
          }
-         list.Add(sessionId, this);
+         lock (list) {
+            list.Add(sessionId, this);
+         }
 
          TimerCallback timerDelegate = new TimerCallback(OnRefreshTimer);
          refreshTimer = new Timer(timerDelegate, null, sessionRefreshPeriod, sessionRefreshPeriod);
@@ -103,7 +108,9 @@ namespace UccProxyWS
          this.FireEvent(uccEvent);
 
          // remove the session from the session list
-         return list.Remove(sessionId);
+         lock (list) {
+            return list.Remove(sessionId);
+         }
       }
 
       //----------------------------------------------------------------------
@@ -143,7 +150,9 @@ namespace UccProxyWS
          if (list.Count > 0) {
             try
             {
-               session = list[sessionId];
+               lock (list) {
+                  session = list[sessionId];
+               }
             }
             catch (Exception e)
             {
@@ -165,7 +174,9 @@ namespace UccProxyWS
       internal static bool IsValidSessionId(String sessionId)
       //----------------------------------------------------------------------
       {
-         return list.ContainsKey(sessionId);
+         lock (list) {
+            return list.ContainsKey(sessionId);
+         }
       }
 
       //----------------------------------------------------------------------

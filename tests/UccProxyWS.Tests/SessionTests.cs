@@ -135,6 +135,21 @@ namespace UccProxyWS.Tests
             client.Close();
         }
 
+        /// <summary>A session whose connection to the server can't be opened is refused, not registered.</summary>
+        [Fact]
+        public void SessionThatCannotOpenItsConnectionIsRefused()
+        {
+            Client.OpenServer().Close();
+            SessionParameter[] parameters = {
+                new SessionParameter { Name = "OcsServer", Value = "localhost" },
+                new SessionParameter { Name = "OcsServer.Port", Value = "5061" },
+                new SessionParameter { Name = "AppServer.FQDN", Value = "localhost" },
+                new SessionParameter { Name = "AppServer.CertIssuer", Value = "nobody" } };
+            string sessionId, errorCode;
+            Assert.False(new UccProxy().SessionOpen(parameters, out sessionId, out errorCode));
+            Assert.Null(sessionId);
+        }
+
         /// <summary>The SOAP interface carries every request, response and event by its base type.</summary>
         [Fact]
         public void EveryMessageTypeSerializesByItsBaseType()
