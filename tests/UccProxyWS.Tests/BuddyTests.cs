@@ -32,7 +32,7 @@ namespace UccProxyWS.Tests
             alice.Close();
         }
 
-        /// <summary>A card with an empty name and an email given empty first still makes the buddy.</summary>
+        /// <summary>A card with an empty name still makes the buddy.</summary>
         [Fact]
         public void SparseContactCardStillGivesTheBuddy()
         {
