@@ -22,11 +22,6 @@ namespace com.siemens.symphonia.ucma
         /// converting ticks.
         /// </summary>
         public const long MaxLifetimeMilliSeconds = 600000; // 10min
-        /// <summary>
-        /// DateTime ticks are 100 ns, so dividing by 10000 turns a tick difference into
-        /// milliseconds, e.g. 6,000,000,000 ticks / 10000 = 600000 ms.
-        /// </summary>
-        private const long DIVISOR = 10000;
         public UccRequest Request;
         public UcmaUserAgent UserAgent;
         
@@ -69,7 +64,7 @@ namespace com.siemens.symphonia.ucma
         public bool IsExpired()
         {
             // DateTime.Now is local wall-clock time, so a clock change shifts the measured age.
-            long passed = (DateTime.Now.Ticks - m_tickInstanceCreated) / DIVISOR;
+            long passed = (DateTime.Now.Ticks - m_tickInstanceCreated) / TimeSpan.TicksPerMillisecond;
             return (passed) > MaxLifetimeMilliSeconds;
         }
 
@@ -124,10 +119,10 @@ namespace com.siemens.symphonia.ucma
             // Each figure is an end tick minus a begin tick in milliseconds; a phase whose end was
             // never set yields a negative number.
             s.Append("\r\nPerformanceParameter:")
-                .Append("Request=").Append((this.m_tickRequestFinished - this.m_tickRequestStarted) / DIVISOR)
-                .Append(", WaitPlatformEstablished=").Append((this.m_tickWaitPlatformEstablishedEnd - this.m_tickWaitPlatformEstablishedBegin) / DIVISOR)
-                .Append(", WaitUserEndpointEstablished=").Append((this.m_tickWaitUserEndpointEstablishedEnd - this.m_tickWaitUserEndpointEstablishedBegin) / DIVISOR)
-                .Append(", RequestTotalTime=").Append((this.m_tickRequestFinished - this.m_tickInstanceCreated) / DIVISOR);
+                .Append("Request=").Append((this.m_tickRequestFinished - this.m_tickRequestStarted) / TimeSpan.TicksPerMillisecond)
+                .Append(", WaitPlatformEstablished=").Append((this.m_tickWaitPlatformEstablishedEnd - this.m_tickWaitPlatformEstablishedBegin) / TimeSpan.TicksPerMillisecond)
+                .Append(", WaitUserEndpointEstablished=").Append((this.m_tickWaitUserEndpointEstablishedEnd - this.m_tickWaitUserEndpointEstablishedBegin) / TimeSpan.TicksPerMillisecond)
+                .Append(", RequestTotalTime=").Append((this.m_tickRequestFinished - this.m_tickInstanceCreated) / TimeSpan.TicksPerMillisecond);
 
             return s.ToString();
         }

@@ -169,14 +169,14 @@ namespace com.siemens.symphonia.ucma
 
             RequestResponse requestResponse = new RequestResponse(requestId, request.UserId, request);
             requestResponse.RequestAccepted = true;
-            // Only marks the response as rejected with code 100. The request is still created,
-            // queued or parked below.
+            // Only marks the response as rejected with ERROR_SHUTTING_DOWN. The request is still
+            // created, queued or parked below.
             if (m_shuttingDown)
             {
                 String stillShuttingDown = "execute:still shutting down:" + m_sessionId;
                 m_logger.Info(stillShuttingDown);
                 requestResponse.RequestAccepted = false;
-                requestResponse.ErrorCode = 100;
+                requestResponse.ErrorCode = UccException.ERROR_SHUTTING_DOWN;
                 requestResponse.ErrorMsg = stillShuttingDown;
             }
 
@@ -279,7 +279,7 @@ namespace com.siemens.symphonia.ucma
                     m_logger.Error(m_logId + "InitializeCollaborationPlatform:missing parameter=TrustedApplication.Contact.Gruu");
                     // Only this exact failure reason starts the GRUU reconnect timer. Any other
                     // lookup failure just returns false, and no retry happens.
-                    if (tseEntry.ReasonFailure.Equals("RPC server is unavailable"))
+                    if (tseEntry.ReasonFailure.Equals(TSEEntry.RPC_SERVER_UNAVAILABLE))
                     {
                         this.handleException(null, EXCEPTION_TYPE_GRUU, null);
                     }
@@ -312,7 +312,7 @@ namespace com.siemens.symphonia.ucma
                     else
                     {
                         m_logger.Error(m_logId + "InitializeCollaborationPlatform:missing parameter=TrustedApplication.Port");
-                        if (tseEntry.ReasonFailure.Equals("RPC server is unavailable"))
+                        if (tseEntry.ReasonFailure.Equals(TSEEntry.RPC_SERVER_UNAVAILABLE))
                         {
                             this.handleException(null, EXCEPTION_TYPE_GRUU, null);
                         }

@@ -125,7 +125,7 @@ namespace com.siemens.symphonia.ucc.presence
                     //send failed response
                     if (m_logger.IsDebugEnabled)
                         m_logger.Debug("execute: try to send FailedResponse...");
-                    PresenceUtils.sendFailedResponse(request, "OCS Exception occured", e);
+                    PresenceUtils.sendFailedResponse(request, PresenceUtils.ERROR_MSG_OCS_EXCEPTION, e);
                 }
             }
             else
@@ -134,7 +134,7 @@ namespace com.siemens.symphonia.ucc.presence
                     m_logger.Debug("execute: Count of ContainerUpdateOperation is 0 -> nothing to do");
                 if (failure != null)
                 {
-                    PresenceUtils.sendFailedResponse(request, "OCS Exception occured", failure);
+                    PresenceUtils.sendFailedResponse(request, PresenceUtils.ERROR_MSG_OCS_EXCEPTION, failure);
                     return;
                 }
                 request.Response = new SuccessResponse(request.Request.RequestId, request.Request.UserId);
@@ -166,7 +166,7 @@ namespace com.siemens.symphonia.ucc.presence
                 //send failed response
                 if (m_logger.IsDebugEnabled)
                     m_logger.Debug("ContainerUpdateCompleted: try to send FailedResponse...");
-                PresenceUtils.sendFailedResponse(pendingRequest, "OCS Exception occured", e);
+                PresenceUtils.sendFailedResponse(pendingRequest, PresenceUtils.ERROR_MSG_OCS_EXCEPTION, e);
             }
         }
     }

@@ -43,7 +43,7 @@ namespace com.siemens.symphonia.ucc.presence
                 case PresenceStatus.activeIdle:
                     // Both active states map to a single OCS value, so this mapping loses detail
                     // and does not round-trip: 3500 comes back as active, never activeIdle.
-                    result = 3500;
+                    result = OcsUserPresenceStatus.AVAILABLE;
                     break;
   
                 case PresenceStatus.away:
@@ -53,22 +53,22 @@ namespace com.siemens.symphonia.ucc.presence
                 case PresenceStatus.meeting:
                     // Five UCC states collapse to one value, which OcsStatusToUccStatus returns as
                     // away.
-                    result = 15500;
+                    result = OcsUserPresenceStatus.AWAY;
                     break;
 
                 case PresenceStatus.beRightBack:
 
-                    result = 12500;
+                    result = OcsUserPresenceStatus.BE_RIGHTBACK;
                     break;
 
                 case PresenceStatus.busy:
                 case PresenceStatus.busyIdle:
 
-                    result = 6500;
+                    result = OcsUserPresenceStatus.BUSY;
                     break;
 
                 case PresenceStatus.dnd:
-                    result = 9500;
+                    result = OcsUserPresenceStatus.DND;
                     break;
 
                 case PresenceStatus.unknown:
@@ -92,11 +92,11 @@ namespace com.siemens.symphonia.ucc.presence
             switch (uccMediaStatus)
             {
                 case MediaStatus.busy:
-                    result = 6500;
+                    result = OcsUserPresenceStatus.BUSY;
                     break;
 
                 case MediaStatus.available:
-                    result = 3500;
+                    result = OcsUserPresenceStatus.AVAILABLE;
                     break;
             }
 
@@ -117,34 +117,34 @@ namespace com.siemens.symphonia.ucc.presence
             // mapping.
             switch (userStatus)
             {
-                case -1: // Unknown
+                case OcsUserPresenceStatus.UNKNOWN:
                     result = PresenceStatus.unknown;
                     break;
-                case 3500: // AVAILABLE
+                case OcsUserPresenceStatus.AVAILABLE:
                     result = PresenceStatus.active;
                     break;
-                case 5000: // AVAILABLE_IDLE
+                case OcsUserPresenceStatus.IDLE_ONLINE:
                     result = PresenceStatus.activeIdle;
                     break;
-                case 6500: // BUSY
+                case OcsUserPresenceStatus.BUSY:
                     result = PresenceStatus.busy;
                     break;
-                case 8000: // BUSY_IDLE 
+                case OcsUserPresenceStatus.IDLE_BUSY:
                     result = PresenceStatus.busyIdle;
                     break;
-                case 9500: // DND
+                case OcsUserPresenceStatus.DND:
                     result = PresenceStatus.dnd;
                     break;
-                case 12500: // BRB
+                case OcsUserPresenceStatus.BE_RIGHTBACK:
                     result = PresenceStatus.beRightBack;
                     break;
-                case 15500: // AWAY
+                case OcsUserPresenceStatus.AWAY:
                     result = PresenceStatus.away;
                     break;
                 // Both offline and invisible are reported as offline, so the two cannot be told
                 // apart on the UCC side.
-                case 18000: // OFFLINE
-                case 18500: // INVISIBLE
+                case OcsUserPresenceStatus.OFFLINE_2:
+                case OcsUserPresenceStatus.OFFLINE:
                     result = PresenceStatus.offline;
                     break;
                 default:
@@ -203,10 +203,10 @@ namespace com.siemens.symphonia.ucc.presence
 
             switch (ocsMediaStatus)
             {
-                case 3500: // AVAILABLE
+                case OcsUserPresenceStatus.AVAILABLE:
                     result = MediaStatus.available;
                     break;
-                case 6500: // BUSY
+                case OcsUserPresenceStatus.BUSY:
                     result = MediaStatus.busy;
                     break;
             }

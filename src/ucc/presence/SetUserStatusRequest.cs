@@ -108,16 +108,16 @@ namespace com.siemens.symphonia.ucc.presence {
 
             mediaValue = PresenceUtils.UccMediaStatusToOCSMediaStatus(ucmaMediaStatus);
 
-            // Only media values 6500 and 3500 trigger a phone-state publication; any other value
-            // is ignored.
-            if (mediaValue == 6500 || mediaValue == 3500)
+            // Only media values BUSY and AVAILABLE trigger a phone-state publication; any other
+            // value is ignored.
+            if (mediaValue == OcsUserPresenceStatus.BUSY || mediaValue == OcsUserPresenceStatus.AVAILABLE)
                 phoneStateSet = true;
 
             // Error: none of the parameters was acceptable
             if (!stateSet && !noteSet && !phoneStateSet)
             {
                 m_logger.Warn("execute: " + m_logId + " no valid status or note");
-                PresenceUtils.sendFailedResponse(request, "No valid status value", null);
+                PresenceUtils.sendFailedResponse(request, PresenceUtils.ERROR_MSG_NO_VALID_VALUE, null);
                 return;
             }
 
@@ -133,7 +133,7 @@ namespace com.siemens.symphonia.ucc.presence {
             {
                 // publish phone presence only
                 String xmlCat;
-                if (mediaValue == 3500)
+                if (mediaValue == OcsUserPresenceStatus.AVAILABLE)
                     xmlCat = PHONE_STATE_XML_FORMAT_NO_TOKEN;
                 else
                     xmlCat = PHONE_STATE_XML_FORMAT;
@@ -161,13 +161,13 @@ namespace com.siemens.symphonia.ucc.presence {
                 catch (Exception ex)
                 {
                     m_logger.Error("execute: " + "BeginPublishPresence (media) failed:" + m_logId, ex);
-                    PresenceUtils.sendFailedResponse(request, "OCS Exception occured", ex);
+                    PresenceUtils.sendFailedResponse(request, PresenceUtils.ERROR_MSG_OCS_EXCEPTION, ex);
                 }
             }
             else
             {
                 // A valid status publishes two categories: the manual state and a machine state of
-                // 18500.
+                // OFFLINE.
                 if (stateSet)
                 {
                     // create category for the status
@@ -176,7 +176,7 @@ namespace com.siemens.symphonia.ucc.presence {
                     catCount++;
 
                     // create activity (availability) for local user (badge)
-                    xml = String.Format(MACHINE_STATE_XML_FORMAT, 18500);
+                    xml = String.Format(MACHINE_STATE_XML_FORMAT, OcsUserPresenceStatus.OFFLINE);
                     badge = new CustomPresenceCategory("state", xml);
                     catCount++;
                     m_logger.Info("execute: " + m_logId + " status: " + stateValue);
@@ -223,7 +223,7 @@ namespace com.siemens.symphonia.ucc.presence {
                     catch (Exception ex)
                     {
                         m_logger.Error("execute: " + "BeginPublishPresence failed:" + m_logId, ex);
-                        PresenceUtils.sendFailedResponse(request, "OCS Exception occured", ex);
+                        PresenceUtils.sendFailedResponse(request, PresenceUtils.ERROR_MSG_OCS_EXCEPTION, ex);
                     }
                 }
             }
@@ -254,7 +254,7 @@ namespace com.siemens.symphonia.ucc.presence {
             catch (Exception ex)
             {
                 m_logger.Error("EndPublishPresence failed: " + m_logId, ex);
-                PresenceUtils.sendFailedResponse(request, "OCS Exception occured", ex);
+                PresenceUtils.sendFailedResponse(request, PresenceUtils.ERROR_MSG_OCS_EXCEPTION, ex);
                 // Return after the failure response so no success response follows.
                 return;
             }
