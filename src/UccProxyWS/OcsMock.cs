@@ -70,8 +70,7 @@ namespace UccProxyWS
       //----------------------------------------------------------------------
       {
          this.FireEvent = eventCallback;
-         TimerCallback timerDelegate = new TimerCallback(OnEventTimer);
-         eventTimer = new Timer(timerDelegate, null, 1000, 1000);
+         eventTimer = new Timer(OnEventTimer, null, 1000, 1000);
          return true;
       }
 

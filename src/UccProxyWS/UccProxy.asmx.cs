@@ -357,7 +357,6 @@ namespace UccProxyWS
          }
 
          foreach (SessionParameter parameter in parameters) {
-            parameter.ToString();
             m_Logger.Debug(m_logId + "SessionParameter:" + parameter.ToString());
          }
       }

@@ -70,8 +70,7 @@ namespace UccProxyWS
             list.Add(sessionId, this);
          }
 
-         TimerCallback timerDelegate = new TimerCallback(OnRefreshTimer);
-         refreshTimer = new Timer(timerDelegate, null, sessionRefreshPeriod, sessionRefreshPeriod);
+         refreshTimer = new Timer(OnRefreshTimer, null, sessionRefreshPeriod, sessionRefreshPeriod);
       }
 
       //----------------------------------------------------------------------

@@ -156,7 +156,7 @@ namespace com.siemens.symphonia.ucma
             {
                 // The 'as' cast yields null when T is not PendingRequest, so the callback must
                 // tolerate a null argument.
-                m_processRequestCallback((object)request as PendingRequest);
+                m_processRequestCallback(request as PendingRequest);
             }
         }
     }
@@ -297,7 +297,7 @@ namespace com.siemens.symphonia.ucma
         {
             foreach (T userAgent in elements)
             {
-                ((object)userAgent as UcmaUserAgent).EstablishUserEndpoint(m_EstablisUserEndpointCompletedCallback);
+                (userAgent as UcmaUserAgent).EstablishUserEndpoint(m_EstablisUserEndpointCompletedCallback);
             }
         }
     }
@@ -445,12 +445,12 @@ namespace com.siemens.symphonia.ucma
         /// </summary>
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
         {
-            return ((IEnumerable<KeyValuePair<TKey, TValue>>)d).GetEnumerator();
+            return d.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return ((System.Collections.IEnumerable)d).GetEnumerator();
+            return d.GetEnumerator();
         }
 
         /// <summary>

@@ -269,8 +269,7 @@ namespace com.siemens.symphonia.ucma
             {
                 m_logger.Debug("InitializeCollaborationPlatform: Try to get Gruu from Active Directory...");
                 tseEntry = new TSEEntry();
-                bool tseSuccess = tseEntry.GetTSE(TRUSTED_APPLICATION);
-                if (tseSuccess)
+                if (tseEntry.GetTSE(TRUSTED_APPLICATION))
                 {
                     trustedApplicationContactGruu = tseEntry.ContactGruu;
                 }
@@ -303,8 +302,7 @@ namespace com.siemens.symphonia.ucma
                 if (tseEntry == null)
                 {
                     tseEntry = new TSEEntry();
-                    bool tseSuccess = tseEntry.GetTSE(TRUSTED_APPLICATION);
-                    if (tseSuccess)
+                    if (tseEntry.GetTSE(TRUSTED_APPLICATION))
                     {
                         trustedApplicationContactPort = tseEntry.ApplicationPort.ToString();
                         m_logger.Debug("InitializeCollaborationPlatform: Port=" + trustedApplicationContactPort);
@@ -321,8 +319,7 @@ namespace com.siemens.symphonia.ucma
                 }
                 else
                 {
-                    bool tseSuccess = tseEntry.GetTSE(TRUSTED_APPLICATION);
-                    if (tseSuccess)
+                    if (tseEntry.GetTSE(TRUSTED_APPLICATION))
                     {
                         trustedApplicationContactPort = tseEntry.ApplicationPort.ToString();
                         m_logger.Debug("InitializeCollaborationPlatform: Port=" + trustedApplicationContactPort);
@@ -815,8 +812,7 @@ namespace com.siemens.symphonia.ucma
                     statusevent.Status = statusevent.PLATFORM_CONNECTION_LOST_EVENT;
                     m_eventCallback(statusevent);
 
-                    TimerCallback tcb = this.OnReconnectTimerGruu;
-                    reconnectTimer = new Timer(tcb, null, reconnectPeriod, reconnectPeriod);
+                    reconnectTimer = new Timer(this.OnReconnectTimerGruu, null, reconnectPeriod, reconnectPeriod);
                 }
                 else
                 {
@@ -835,8 +831,7 @@ namespace com.siemens.symphonia.ucma
                     statusevent.Status = statusevent.PLATFORM_CONNECTION_LOST_EVENT;
                     m_eventCallback(statusevent);
                     
-                    TimerCallback tcb = this.OnReconnectTimerPlatform;
-                    reconnectTimer = new Timer(tcb, null, reconnectPeriod, reconnectPeriod);
+                    reconnectTimer = new Timer(this.OnReconnectTimerPlatform, null, reconnectPeriod, reconnectPeriod);
                 }
                 else
                 {
@@ -870,8 +865,7 @@ namespace com.siemens.symphonia.ucma
                         }
                         userAgent.DestroyUserEndpoint();
 
-                        TimerCallback tcb = this.OnReconnectTimer;
-                        reconnectTimer = new Timer(tcb, null, reconnectPeriod, reconnectPeriod);
+                        reconnectTimer = new Timer(this.OnReconnectTimer, null, reconnectPeriod, reconnectPeriod);
                     }
                     else
                     {
@@ -899,8 +893,7 @@ namespace com.siemens.symphonia.ucma
         {
             m_logger.Info("OnReconnectTimerGruu: Try to get GRUU...");
             TSEEntry tseEntry = new TSEEntry();
-            bool success = tseEntry.GetTSE(TRUSTED_APPLICATION);
-            if (success)
+            if (tseEntry.GetTSE(TRUSTED_APPLICATION))
             {
                 if (m_NeedReconnect)
                 {

@@ -22,8 +22,6 @@ namespace com.siemens.symphonia.ucc.buddy
         public GetBuddyInfoResponse(String requestId, String userId, Buddy buddy)
             : base(requestId, userId)
         {
-            // Assigns userId again after the base constructor has been given it.
-            this.userId = userId;
             this.buddy = buddy;
         }
 

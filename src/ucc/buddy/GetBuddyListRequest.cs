@@ -21,8 +21,6 @@ namespace com.siemens.symphonia.ucc.buddy
         public GetBuddyListRequest(string userId)
             : base(userId)
         {
-            // m_logId is only assigned, never read here.
-            m_logId = "userId=" + userId;
         }
 
         public override string ToString()
@@ -53,7 +51,6 @@ namespace com.siemens.symphonia.ucc.buddy
                 eventAdapter.SendFailedResponse(request, ex);
             }
         }
-        private string m_logId = null;
         private readonly static ILog m_logger = LogManager.GetLogger(typeof(GetBuddyListRequest).FullName);
     }
 }

@@ -22,7 +22,6 @@ namespace com.siemens.symphonia.ucc.buddy
          : base(requestId, userId)
       //----------------------------------------------------------------------
       {
-         this.userId = userId;
          this.buddyList = buddyList;
       }
 

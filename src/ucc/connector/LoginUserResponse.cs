@@ -17,13 +17,9 @@ namespace com.siemens.symphonia.ucc.connector
         virtual public bool LogonSucceeded { get => logonSucceeded; set => logonSucceeded = value; }
         virtual public string UserAccount { get => userAccount; set => userAccount = value; }
 
-        /// <summary>
-        /// Assigns userId again after the base constructor has received it.
-        /// </summary>
         public LoginUserResponse(string requestId, string userId, string userAccount, bool logonSucceeded)
             : base(requestId, userId)
         {
-            this.userId = userId;
             this.userAccount = userAccount;
             this.logonSucceeded = logonSucceeded;
         }

@@ -21,8 +21,6 @@ namespace com.siemens.symphonia.ucc.im
         public GetImStatisticRequest(string userId)
             : base(userId)
         {
-            // m_logId is only assigned, never read here.
-            m_logId = "userId=" + userId;
         }
 
         public override string ToString()
@@ -53,7 +51,6 @@ namespace com.siemens.symphonia.ucc.im
                 imAdapter.SendFailedResponse(request, ex);
             }
         }
-        private string m_logId = null;
         private readonly static ILog m_logger = LogManager.GetLogger(typeof(GetImStatisticRequest).FullName);
     }
 }

@@ -17,8 +17,6 @@ namespace com.siemens.symphonia.ucc.im
         public GetImStatisticResponse(string requestId, string userId, int numActiveChats, int numActiveParticipants)
             : base(requestId, userId)
         {
-            // Assigns userId again after the base constructor has received the same value.
-            this.userId = userId;
             this.numberOfActiveImSessions = numActiveChats;
             this.numberOfActiveParticipants = numActiveParticipants;
         }

@@ -293,9 +293,7 @@ namespace com.siemens.symphonia.ucc.presence
 
                 ucmaStatus.Status = ucmaTmp;
                 
-                String ret = ucmaStatus.ToString();
-
-                m_logger.Info("CreateUserStatusChangedEvent: UserStatusChangedEvent created: " + ret);
+                m_logger.Info("CreateUserStatusChangedEvent: UserStatusChangedEvent created: " + ucmaStatus);
 
                 return ucmaStatus;
             }

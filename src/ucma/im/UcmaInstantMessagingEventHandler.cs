@@ -1324,7 +1324,7 @@ namespace com.siemens.symphonia.ucma.im
                             {
                                 toastMessage = new ToastMessage(transfer.Msg);
                             }
-                            conversation.BeginInviteRemoteParticipants((IEnumerable<string>)chatPartnerIds, toastMessage,
+                            conversation.BeginInviteRemoteParticipants(chatPartnerIds, toastMessage,
                             this.Conference_InviteRemoteParticipantsCompleted, transfer);
                             if (m_logger.IsDebugEnabled)
                             {
@@ -1428,7 +1428,7 @@ namespace com.siemens.symphonia.ucma.im
                     {
                         toastMessage = new ToastMessage(transfer.Msg);
                     }
-                    conversation.BeginInviteRemoteParticipants((IEnumerable<string>)transfer.ChatPartners, toastMessage,
+                    conversation.BeginInviteRemoteParticipants(transfer.ChatPartners, toastMessage,
                     this.Conference_InviteRemoteParticipantsCompleted, transfer);
                     if (m_logger.IsDebugEnabled)
                     {

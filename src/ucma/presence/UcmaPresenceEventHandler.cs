@@ -119,9 +119,7 @@ namespace com.siemens.symphonia.ucma.presence {
 									
 									// Only logged; the source network setting has no effect on
 									// what is forwarded.
-									SourceNetwork fff = container.AllowedSourceNetworks;
-									
-									if(fff == SourceNetwork.SameEnterprise)
+									if(container.AllowedSourceNetworks == SourceNetwork.SameEnterprise)
 									{
 										m_logger.Debug("SameEnterprise flag been set");
 									}
