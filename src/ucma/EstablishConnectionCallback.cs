@@ -235,16 +235,16 @@ namespace com.siemens.symphonia.ucma
         /// processed.
         /// </summary>
         private bool m_platformConnected = false;
-        private EstablishUserEndpointCompleted m_EstablisUserEndpointCompletedCallback;
+        private EstablishUserEndpointCompleted m_establishUserEndpointCompletedCallback;
 		private List<T> waitingUserAgents = new List<T>();
        
         /// <summary>
         /// Constructor
         /// </summary>
-        public EstablishUserEndpointQueue(EstablishUserEndpointCompleted establisUserEndpointCompletedCallback)
+        public EstablishUserEndpointQueue(EstablishUserEndpointCompleted establishUserEndpointCompletedCallback)
             : base(20, "EstablishUserEndpointThread")
         {
-            m_EstablisUserEndpointCompletedCallback = establisUserEndpointCompletedCallback;
+            m_establishUserEndpointCompletedCallback = establishUserEndpointCompletedCallback;
         }
 
         public bool PlatformConnected
@@ -297,7 +297,7 @@ namespace com.siemens.symphonia.ucma
         {
             foreach (T userAgent in elements)
             {
-                (userAgent as UcmaUserAgent).EstablishUserEndpoint(m_EstablisUserEndpointCompletedCallback);
+                (userAgent as UcmaUserAgent).EstablishUserEndpoint(m_establishUserEndpointCompletedCallback);
             }
         }
     }
@@ -312,13 +312,13 @@ namespace com.siemens.symphonia.ucma
         /// Private lock object, so outside code cannot take this lock.
         /// </summary>
         private readonly object syncRoot = new Object();
-        private Dictionary<TKey, TValue> d = new Dictionary<TKey, TValue>();
+        private Dictionary<TKey, TValue> dictionary = new Dictionary<TKey, TValue>();
 
         public void Add(TKey key, TValue value)
         {
             lock (syncRoot)
             {
-                d.Add(key, value);
+                dictionary.Add(key, value);
             }
         }
 
@@ -326,7 +326,7 @@ namespace com.siemens.symphonia.ucma
         {
             lock (syncRoot)
             {
-                return d.ContainsKey(key);
+                return dictionary.ContainsKey(key);
             }
         }
 
@@ -338,7 +338,7 @@ namespace com.siemens.symphonia.ucma
                 {
                     // Returns the live key collection; enumerating it after the lock is released
                     // is not protected.
-                    return d.Keys;
+                    return dictionary.Keys;
                 }
             }
         }
@@ -347,7 +347,7 @@ namespace com.siemens.symphonia.ucma
         {
             lock (syncRoot)
             {
-                return d.Remove(key);
+                return dictionary.Remove(key);
             }
         }
 
@@ -355,7 +355,7 @@ namespace com.siemens.symphonia.ucma
         {
             lock (syncRoot)
             {
-                return d.TryGetValue(key, out value);
+                return dictionary.TryGetValue(key, out value);
             }
         }
 
@@ -367,7 +367,7 @@ namespace com.siemens.symphonia.ucma
                 {
                     // Returns the live collection as well; GetValues returns a snapshot copy
                     // instead.
-                    return d.Values;
+                    return dictionary.Values;
                 }
             }
         }
@@ -378,14 +378,14 @@ namespace com.siemens.symphonia.ucma
             {
                 lock (syncRoot)
                 {
-                    return d[key];
+                    return dictionary[key];
                 }
             }
             set
             {
                 lock (syncRoot)
                 {
-                    d[key] = value;
+                    dictionary[key] = value;
                 }
             }
         }
@@ -394,7 +394,7 @@ namespace com.siemens.symphonia.ucma
         {
             lock (syncRoot)
             {
-                ((ICollection<KeyValuePair<TKey, TValue>>)d).Add(item);
+                ((ICollection<KeyValuePair<TKey, TValue>>)dictionary).Add(item);
             }
         }
 
@@ -402,7 +402,7 @@ namespace com.siemens.symphonia.ucma
         {
             lock (syncRoot)
             {
-                d.Clear();
+                dictionary.Clear();
             }
         }
 
@@ -410,7 +410,7 @@ namespace com.siemens.symphonia.ucma
         {
             lock (syncRoot)
             {
-                return ((ICollection<KeyValuePair<TKey, TValue>>)d).Contains(item);
+                return ((ICollection<KeyValuePair<TKey, TValue>>)dictionary).Contains(item);
             }
         }
 
@@ -418,13 +418,13 @@ namespace com.siemens.symphonia.ucma
         {
             lock(syncRoot)
             {
-                ((ICollection<KeyValuePair<TKey, TValue>>)d).CopyTo(array, arrayIndex);
+                ((ICollection<KeyValuePair<TKey, TValue>>)dictionary).CopyTo(array, arrayIndex);
             }
         }
 
         public int Count
         {
-            get { return d.Count; }
+            get { return dictionary.Count; }
         }
 
         public bool IsReadOnly
@@ -436,7 +436,7 @@ namespace com.siemens.symphonia.ucma
         {
             lock (syncRoot)
             {
-                return ((ICollection<KeyValuePair<TKey, TValue>>)d).Remove(item);
+                return ((ICollection<KeyValuePair<TKey, TValue>>)dictionary).Remove(item);
             }
         }
 
@@ -445,12 +445,12 @@ namespace com.siemens.symphonia.ucma
         /// </summary>
         public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
         {
-            return d.GetEnumerator();
+            return dictionary.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return d.GetEnumerator();
+            return dictionary.GetEnumerator();
         }
 
         /// <summary>
@@ -464,7 +464,7 @@ namespace com.siemens.symphonia.ucma
             {
                 // The copy is made inside the lock, so the returned list reflects a single
                 // consistent moment.
-                lst = new List<TValue>(d.Values);
+                lst = new List<TValue>(dictionary.Values);
             }
             return lst;
         }

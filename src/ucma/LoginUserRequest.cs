@@ -136,12 +136,12 @@ namespace com.siemens.symphonia.ucma
             {
                 // If ClientData is not a PendingRequest this is null, the next line throws, and
                 // the login is never completed.
-                PendingRequest csrReq = pendingRequest.ClientData as PendingRequest;
-                LoginUserResponse loginUserResponse = new LoginUserResponse(csrReq.Request.RequestId, UserId, UserAccount, true);
-                csrReq.Response = loginUserResponse;
+                PendingRequest loginRequest = pendingRequest.ClientData as PendingRequest;
+                LoginUserResponse loginUserResponse = new LoginUserResponse(loginRequest.Request.RequestId, UserId, UserAccount, true);
+                loginRequest.Response = loginUserResponse;
 
                 // Informing pending request framework that the LoginUserRequest is completed.
-                csrReq.RequestFinishedCallback(csrReq, ex);
+                loginRequest.RequestFinishedCallback(loginRequest, ex);
             }
             catch (Exception e) {
                 // Errors here are only written to the console, so the pending login stays open.

@@ -37,8 +37,7 @@ namespace com.siemens.symphonia.ucc.im
             UcmaInstantMessagingEventHandler imAdapter = request.UserAgent.InstantMessageEventHandler;
             try
             {
-                // Exceptions are turned into a failed response through the same handler; the error
-                // log line names CreateImCall although GetImStatistic failed.
+                // Exceptions are turned into a failed response through the same handler.
                 imAdapter.GetImStatistic(request);
                 if (m_logger.IsDebugEnabled)
                 {
@@ -47,7 +46,7 @@ namespace com.siemens.symphonia.ucc.im
             }
             catch (Exception ex)
             {
-                m_logger.Error("execute: Exception in CreateImCall");
+                m_logger.Error("execute: Exception in GetImStatistic");
                 imAdapter.SendFailedResponse(request, ex);
             }
         }

@@ -83,11 +83,11 @@ namespace com.siemens.symphonia.ucc.im
 
             // The IM handler is bound to the requesting user's agent; a null agent or handler
             // throws before the try block is entered.
-            UcmaInstantMessagingEventHandler endpoint = request.UserAgent.InstantMessageEventHandler;
+            UcmaInstantMessagingEventHandler imEventHandler = request.UserAgent.InstantMessageEventHandler;
 
             try
             {
-                endpoint.SendMsg(conferenceId, msg, request, true, null);
+                imEventHandler.SendMsg(conferenceId, msg, request, true, null);
 
                 if (m_logger.IsDebugEnabled)
                     m_logger.Debug("execute: SendMsg succeeded");
@@ -96,7 +96,7 @@ namespace com.siemens.symphonia.ucc.im
             {
                 m_logger.Error("execute: Exception in SendMsg");
                 // Failure is reported through the same handler that attempted the send.
-                endpoint.SendFailedResponse(request, ex);
+                imEventHandler.SendFailedResponse(request, ex);
             }
         }
 

@@ -265,37 +265,37 @@ namespace com.siemens.symphonia.ucc.presence
                  }
 
                 // set status values to UserStatusChangedEvent
-                UserStatusChangedEvent ucmaStatus = new UserStatusChangedEvent();
-                ucmaStatus.UserId = userId;
+                UserStatusChangedEvent statusChangedEvent = new UserStatusChangedEvent();
+                statusChangedEvent.UserId = userId;
 
-                UserPresenceStatus ucmaTmp = new UserPresenceStatus();
+                UserPresenceStatus presenceStatus = new UserPresenceStatus();
 
                 // set user Id
-                ucmaTmp.UserId = userId;
+                presenceStatus.UserId = userId;
 
                 // set user status
                 if (ucmaStatusValueExists == true)
                 {
-                    ucmaTmp.Status = userCurrentStatus;
+                    presenceStatus.Status = userCurrentStatus;
                 }
 
                 // set user note
                 if (ucmaNoteValueExists == true)
                 {
-                    ucmaTmp.Note = userCurrentNote;
+                    presenceStatus.Note = userCurrentNote;
                 }
 
                 // set user media
                 if (ucmaMediaValueExists == true)
                 {
-                    ucmaTmp.Media = userCurrentMedia;
+                    presenceStatus.Media = userCurrentMedia;
                 }
 
-                ucmaStatus.Status = ucmaTmp;
+                statusChangedEvent.Status = presenceStatus;
                 
-                m_logger.Info("CreateUserStatusChangedEvent: UserStatusChangedEvent created: " + ucmaStatus);
+                m_logger.Info("CreateUserStatusChangedEvent: UserStatusChangedEvent created: " + statusChangedEvent);
 
-                return ucmaStatus;
+                return statusChangedEvent;
             }
 
             if (m_logger.IsDebugEnabled)

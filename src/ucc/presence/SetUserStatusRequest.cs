@@ -89,8 +89,8 @@ namespace com.siemens.symphonia.ucc.presence {
             int mediaValue = 0;
 
             // Status, media and note are each optional; whatever part is valid gets published.
-            PresenceStatus ucmaStatus = status.Status;
-            MediaStatus ucmaMediaStatus = status.Media;
+            PresenceStatus uccStatus = status.Status;
+            MediaStatus uccMediaStatus = status.Media;
             String note = status.Note;
 
             bool noteSet = true;
@@ -101,12 +101,12 @@ namespace com.siemens.symphonia.ucc.presence {
                 noteSet = false;
 
             // A return of -1 means the status could not be mapped, so no state is published.
-            stateValue = PresenceUtils.UccStatusToOCSStatus(ucmaStatus);
+            stateValue = PresenceUtils.UccStatusToOCSStatus(uccStatus);
 
             if (stateValue == -1)
                 stateSet = false;
 
-            mediaValue = PresenceUtils.UccMediaStatusToOCSMediaStatus(ucmaMediaStatus);
+            mediaValue = PresenceUtils.UccMediaStatusToOCSMediaStatus(uccMediaStatus);
 
             // Only media values BUSY and AVAILABLE trigger a phone-state publication; any other
             // value is ignored.

@@ -315,13 +315,13 @@ namespace com.siemens.symphonia.ucma.contacts
 
             // Uses the endpoint field, not request.UserAgent.UserEndpoint as the callbacks do; the
             // field must be set before this runs.
-            UserEndpointPresenceServices pdi_conversion = m_userEndpoint.PresenceServices;
+            UserEndpointPresenceServices presenceServices = m_userEndpoint.PresenceServices;
             try
             {
                 // Only the contactCard category is asked for; cards arrive through
                 // RemotePresence_PresenceNotificationReceived and the query end through
                 // SubscribeToRemoteUsersCompleted.
-                pdi_conversion.BeginPresenceQuery(m_contactUris, new string[] { "contactCard" }, RemotePresence_PresenceNotificationReceived,
+                presenceServices.BeginPresenceQuery(m_contactUris, new string[] { "contactCard" }, RemotePresence_PresenceNotificationReceived,
                                                            new AsyncCallback(SubscribeToRemoteUsersCompleted),
                                                            request);
             }
@@ -686,17 +686,17 @@ namespace com.siemens.symphonia.ucma.contacts
         /// </summary>
         private void AddProperty(BuddyAttr attr, string value, ref Dictionary<BuddyAttr, string> properties)
         {
-            string smooth_value = null;
+            string existingValue = null;
             try
             {
-                properties.TryGetValue(attr, out smooth_value);
+                properties.TryGetValue(attr, out existingValue);
             }
             catch (Exception)
             {
                 return;
             }
 
-            if ((smooth_value != null) && (smooth_value.Length > 0)) // We have an overwritten value
+            if ((existingValue != null) && (existingValue.Length > 0)) // We have an overwritten value
             {
                 return;
             }
@@ -712,10 +712,10 @@ namespace com.siemens.symphonia.ucma.contacts
             PendingRequest request = result.AsyncState as PendingRequest;
             try
             {
-                UserEndpointPresenceServices pdi_conversion = request.UserAgent.UserEndpoint.PresenceServices;
+                UserEndpointPresenceServices presenceServices = request.UserAgent.UserEndpoint.PresenceServices;
                 // EndPresenceQuery runs before the wait, so a failed query, which brings no
                 // notification, is answered at once.
-                pdi_conversion.EndPresenceQuery(result);
+                presenceServices.EndPresenceQuery(result);
                 // Waits until a card notification has been handled.
                 while (!m_contactCardsFilled)
                 {

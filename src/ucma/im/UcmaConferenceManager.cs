@@ -236,14 +236,14 @@ namespace com.siemens.symphonia.ucma.im
             if (conference != null)
             {
                 string imCallId = "";
-                InstantMessagingCall bla = conference.InstantMessageCall;
-                if (bla == null)
+                InstantMessagingCall imCall = conference.InstantMessageCall;
+                if (imCall == null)
                     imCallId = "null";
                 else
-                    imCallId = bla.CallId;
+                    imCallId = imCall.CallId;
                 if (m_logger.IsDebugEnabled)
                     m_logger.Debug("GetInstantMessagingCall: ownerUserId=" + ownerUserId + "ocsConferenceId=" + ocsConferenceId + "out imCallId=" + imCallId);
-                return bla;
+                return imCall;
             }
             if (m_logger.IsDebugEnabled)
                 m_logger.Debug("GetInstantMessagingCall: ownerUserId=" + ownerUserId + "ocsConferenceId=" + ocsConferenceId + "out imCallId=null");
@@ -259,14 +259,14 @@ namespace com.siemens.symphonia.ucma.im
             if (conference != null)
             {
                 string inviteId = "";
-                ConferenceInvitation blo = conference.Invitation;
-                if (blo == null)
+                ConferenceInvitation invitation = conference.Invitation;
+                if (invitation == null)
                     inviteId = "null";
                 else
-                    inviteId = blo.Conversation.Id;
+                    inviteId = invitation.Conversation.Id;
                 if (m_logger.IsDebugEnabled)
                     m_logger.Debug("GetInvitation: ownerUserId=" + ownerUserId + "ocsConferenceId=" + ocsConferenceId + "out inviteId=" + inviteId);
-                return blo;
+                return invitation;
             }
             if (m_logger.IsDebugEnabled)
                 m_logger.Debug("GetInvitation: ownerUserId=" + ownerUserId + "ocsConferenceId=" + ocsConferenceId + "out invite=null");

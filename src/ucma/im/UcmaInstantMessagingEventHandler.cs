@@ -270,8 +270,8 @@ namespace com.siemens.symphonia.ucma.im
 
                         // A new Transfer replaces the invitation-only one so the next callback can
                         // reach the new call; the request stays the same.
-                        Transfer nt = new Transfer(transfer.ForeignConferenceId, imCall, invitation, transfer.Request);
-                        imCall.BeginEstablish(this.Conference_CallEstablishCompleted, nt);
+                        Transfer callTransfer = new Transfer(transfer.ForeignConferenceId, imCall, invitation, transfer.Request);
+                        imCall.BeginEstablish(this.Conference_CallEstablishCompleted, callTransfer);
                         if (m_logger.IsDebugEnabled)
                         {
                             m_logger.Debug("ConferenceSession_JoinCompleted: imCall.BeginEstablish succeeded");
@@ -1019,8 +1019,8 @@ namespace com.siemens.symphonia.ucma.im
             String foreignConferenceId = UcmaConferenceManager.GetForeignConferenceId(m_UserId, conversation.Id);
             if (e.Response.Status.Equals(ConferenceInvitationStatus.Failed))
             {
-                AddParticipantFailedEvent addParticpantFailedEvent = new AddParticipantFailedEvent(m_UserId, foreignConferenceId, e.Address.Uri);
-                m_eventCallback(addParticpantFailedEvent);
+                AddParticipantFailedEvent addParticipantFailedEvent = new AddParticipantFailedEvent(m_UserId, foreignConferenceId, e.Address.Uri);
+                m_eventCallback(addParticipantFailedEvent);
             }
            
         }
@@ -1045,12 +1045,12 @@ namespace com.siemens.symphonia.ucma.im
             if (foreignConferenceId != null)
             {
                 ParticipantRole participantRole = OcsRoleToUccRole(e.Participant.Role);
-                ParticipantRoleChangedEvent partRoleCh = new ParticipantRoleChangedEvent(e.Participant.Uri, foreignConferenceId, participantRole);
+                ParticipantRoleChangedEvent participantRoleChangedEvent = new ParticipantRoleChangedEvent(e.Participant.Uri, foreignConferenceId, participantRole);
                 if (m_logger.IsDebugEnabled)
                 {
-                    m_logger.Debug("Conversation_ParticipantPropertiesChanged: try to send *** ParticipantRoleChangedEvent ***: " + partRoleCh.ToString());
+                    m_logger.Debug("Conversation_ParticipantPropertiesChanged: try to send *** ParticipantRoleChangedEvent ***: " + participantRoleChangedEvent.ToString());
                 }
-                m_eventCallback(partRoleCh);
+                m_eventCallback(participantRoleChangedEvent);
             }
             else
             {
@@ -1233,7 +1233,7 @@ namespace com.siemens.symphonia.ucma.im
             {
                 m_logger.Debug("%%% NotifyComposingStatus %%% entered: " + m_UserId + " requestId="+request.Request.RequestId);
             }
-            ComposingState upComposingState = UccComposingStateToOcsComposingState(composingStatus);
+            ComposingState ocsComposingState = UccComposingStateToOcsComposingState(composingStatus);
             
             String ocsConferenceId = UcmaConferenceManager.GetOcsConferenceId(m_UserId, conferenceId);
             if (ocsConferenceId != null && ocsConferenceId.Length > 0)
@@ -1243,10 +1243,10 @@ namespace com.siemens.symphonia.ucma.im
                 {
 
                     InstantMessagingFlow flow = call.Flow;
-                    flow.LocalComposingState = upComposingState;
+                    flow.LocalComposingState = ocsComposingState;
                     if (m_logger.IsDebugEnabled)
                     {
-                        m_logger.Debug("NotifyComposingStatus succeeded for user: " + m_UserId+"Composing="+upComposingState);
+                        m_logger.Debug("NotifyComposingStatus succeeded for user: " + m_UserId+"Composing="+ocsComposingState);
                     }
                     SendSuccessResponse(request);
                 }
@@ -1289,10 +1289,10 @@ namespace com.siemens.symphonia.ucma.im
                     Transfer transfer = new Transfer(conferenceId, call, null, request);
                     transfer.Msg = msg;
                     transfer.ChatPartners = chatPartnerIds;
-                    String ocsConfId = conversation.ConferenceSession.ConferenceUri;
+                    String conferenceUri = conversation.ConferenceSession.ConferenceUri;
                     // An empty or null conference URI means the chat is still two-party, and
                     // inviting more participants needs the escalation first.
-                    if (ocsConfId == null || ocsConfId.Length == 0)
+                    if (conferenceUri == null || conferenceUri.Length == 0)
                     {
                         if (m_logger.IsDebugEnabled)
                         {
@@ -1617,12 +1617,12 @@ namespace com.siemens.symphonia.ucma.im
             }           
             foreach (String part in chatPartners)
             {
-                AddParticipantFailedEvent addParticpantFailedEvent = new AddParticipantFailedEvent(m_UserId, conferenceId, part);
+                AddParticipantFailedEvent addParticipantFailedEvent = new AddParticipantFailedEvent(m_UserId, conferenceId, part);
                 if (m_logger.IsDebugEnabled)
                 {
                     m_logger.Debug("sendAddParticipantFailedEvent: try to send *** AddParticipantFailedEvent ***");
                 }
-                m_eventCallback(addParticpantFailedEvent);
+                m_eventCallback(addParticipantFailedEvent);
             }
         }
 
@@ -1656,14 +1656,14 @@ namespace com.siemens.symphonia.ucma.im
                 m_logger.Debug("%%% GetImStatistic %%% entered: " + m_UserId+ " requestId="+request.Request.RequestId);
             }
             int activeChatsCount = 0;
-            int participantPerChat = 0;
+            int activeParticipantsCount = 0;
             // Both counts start at zero and are filled in by reference.
-            UcmaConferenceManager.GetNumOfActiveChatsAndNumOfActiveParticipants(ref activeChatsCount, ref participantPerChat);
+            UcmaConferenceManager.GetNumOfActiveChatsAndNumOfActiveParticipants(ref activeChatsCount, ref activeParticipantsCount);
             if (m_logger.IsDebugEnabled)
             {
                 m_logger.Debug("GetImStatistic: try to send GetImStatisticResponse...");
             }
-            request.Response = new GetImStatisticResponse(request.Request.RequestId, request.UserAgent.UserId, activeChatsCount, participantPerChat);
+            request.Response = new GetImStatisticResponse(request.Request.RequestId, request.UserAgent.UserId, activeChatsCount, activeParticipantsCount);
             if (m_logger.IsDebugEnabled)
             {
                 m_logger.Debug("GetImStatistic: GetImStatisticResponse=" + request.Response.ToString());

@@ -95,12 +95,12 @@ namespace com.siemens.symphonia.ucma.presence {
             try {
                 m_logger.Info("LocalOwnerPresence_PresenceNotificationReceived: *** new event received for " + this.m_userId + " ***");
 
-                UserStatusChangedEvent use = PresenceUtils.CreateUserStatusChangedEvent(m_userId, e);
-                if(use != null) {
+                UserStatusChangedEvent userStatusChangedEvent = PresenceUtils.CreateUserStatusChangedEvent(m_userId, e);
+                if(userStatusChangedEvent != null) {
                     m_logger.Info("LocalOwnerPresence_PresenceNotificationReceived: try to fire UserStatusChangedEvent");
                     // Runs on the UCMA notification thread; the callback blocks further processing
                     // until it returns.
-                    m_eventCallback.Invoke(use);
+                    m_eventCallback.Invoke(userStatusChangedEvent);
                 } else {
                     if (m_logger.IsDebugEnabled) m_logger.Debug("LocalOwnerPresence_PresenceNotificationReceived: no UserStatusChangedEvent created");
                 }
@@ -139,11 +139,11 @@ namespace com.siemens.symphonia.ucma.presence {
 
                     // The diff against the previous list happens inside the factory; a null result
                     // means no event to fire and the stored list is left unchanged.
-                    PrivacyListChangedEvent plce = PresenceUtils.CreatePrivacyListChangedEvent(m_userId, blockedInNotification, oldMembersBlocked);
-                    if (plce != null) {
+                    PrivacyListChangedEvent privacyListChangedEvent = PresenceUtils.CreatePrivacyListChangedEvent(m_userId, blockedInNotification, oldMembersBlocked);
+                    if (privacyListChangedEvent != null) {
                         m_logger.Info("LocalOwnerPresence_ContainerNotificationReceived: try to fire PrivacyListChangedEvent");
                         if (m_logger.IsDebugEnabled) {
-                            m_logger.Debug("Content of PrivacyListChangedEvent: " + plce.ToString());
+                            m_logger.Debug("Content of PrivacyListChangedEvent: " + privacyListChangedEvent.ToString());
                         }
                         // keep old list
                         oldMembersBlocked.Clear();
@@ -151,7 +151,7 @@ namespace com.siemens.symphonia.ucma.presence {
                             oldMembersBlocked.Add(tmp);
                         }
 
-                        m_eventCallback.Invoke(plce);
+                        m_eventCallback.Invoke(privacyListChangedEvent);
                     } else {
                         if (m_logger.IsDebugEnabled) m_logger.Debug("LocalOwnerPresence_ContainerNotificationReceived: no PrivacyListChangedEvent created");
                     }
